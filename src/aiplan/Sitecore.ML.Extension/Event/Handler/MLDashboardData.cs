@@ -1,0 +1,166 @@
+using Sitecore.ML.Extension.Rule.Actions;
+using Sitecore.ML.Extension.RestApi.Ex;
+using Sitecore.Analytics.Data;
+using Sitecore.Data;
+using Sitecore.Data.DataProviders.Sql;
+using Sitecore.Data.Items;
+using Sitecore.Diagnostics;
+using System.Web;
+using System.Web.Mvc;
+using System.Web.SessionState;
+using Sitecore.Data.Managers;
+using System;
+using System.Collections.Generic;
+
+namespace Sitecore.ML.Extension.Event.Handler
+{
+    public class MLDashboardData : IHttpHandler, IRequiresSessionState
+    {
+        public bool campaigncheck = false;
+
+        public bool IsReusable
+        {
+            get { return false; }
+        }
+
+        static HashSet<string> TypeList = new HashSet<string>()
+        {
+            "Traffic", "AverageTev", "AverageTevByPage", "BounceRate", "ComponentDropdown", "Warning"
+        };
+
+        static HashSet<string> ParamList = new HashSet<string>()
+        {
+            "type", "componentid", "start", "end", "datasourceid"
+        };
+
+        [HttpGet]
+        public void ProcessRequest(HttpContext context)
+        {
+            if (!Context.User.IsAuthenticated)
+            {
+                string outputPage1 = "[{\"message\":{\"type\":\"error\",\"text\":\"User authentication failed. Please login.\"}}]";
+                context.Response.Write(outputPage1);
+                return;
+            }
+
+            var keyList = context.Request.QueryString.Keys;
+            string wrongParam = "";
+            foreach (var key in keyList)
+            {
+                if (key == null)
+                {
+                    string outputPageWithoutKey = "[{\"message\":{\"type\":\"error\",\"text\":\"Unable to display a chart due to invalid request parameter\"}}]";
+                    context.Response.Write(outputPageWithoutKey);
+                    return;
+                }
+                string keyStr = (string) key;
+                if (!ParamList.Contains(keyStr) && !(keyStr == "")) {
+                    if (String.IsNullOrEmpty(wrongParam))
+                    {
+                        wrongParam = keyStr;
+                    } else {
+                        wrongParam = wrongParam + ", " + keyStr;
+                    }
+                }
+            }
+
+            string qType = context.Request.QueryString["type"];
+            if (String.IsNullOrEmpty(qType) || !TypeList.Contains(qType))
+            {
+                string outputPage2 = "[{\"message\":{\"type\":\"error\",\"text\":\"Unable to display a chart due to invalid request parameter type - " + qType + "\"}}]";
+                context.Response.Write(outputPage2);
+                return;
+            }
+            string qComponentid = context.Request.QueryString["componentid"];
+            if (!String.IsNullOrEmpty(qComponentid))
+            {
+                long outComponentid;
+                if (!Int64.TryParse(qComponentid, out outComponentid))
+                {
+                    string outputPage3 = "[{\"message\":{\"type\":\"error\",\"text\":\"Unable to display a chart due to invalid request parameter componentid - " + qComponentid + "\"}}]";
+                    context.Response.Write(outputPage3);
+                    return;
+                }
+            }
+            string qStart = context.Request.QueryString["start"];
+            if (!String.IsNullOrEmpty(qStart) && qStart.Length > 24)
+            {
+                string outputPage4 = "[{\"message\":{\"type\":\"error\",\"text\":\"Unable to display a chart due to invalid request parameter startDate - " + qStart + "\"}}]";
+                context.Response.Write(outputPage4);
+                return;
+            }
+            if (!String.IsNullOrEmpty(qStart)) {
+                qStart = qStart.Substring(0, Math.Min(10, qStart.Length));
+                try
+                {
+                    DateTime startDT = DateTime.Parse(qStart);
+                }
+                catch (Exception)
+                {
+                    string outputPage4 = "[{\"message\":{\"type\":\"error\",\"text\":\"Unable to display a chart due to invalid request parameter startDate\"}}]";
+                    context.Response.Write(outputPage4);
+                    return;
+                }
+            }
+            string qEnd = context.Request.QueryString["end"];
+            if (!String.IsNullOrEmpty(qEnd) && qEnd.Length > 24)
+            {
+                string outputPage5 = "[{\"message\":{\"type\":\"error\",\"text\":\"Unable to display a chart due to invalid request parameter endDate - " + qEnd + "\"}}]";
+                context.Response.Write(outputPage5);
+                return;
+            }
+            if (!String.IsNullOrEmpty(qEnd))
+            {
+                qEnd = qEnd.Substring(0, Math.Min(10, qEnd.Length));
+                try
+                {
+                    DateTime endDT = DateTime.Parse(qEnd);
+                }
+                catch (Exception)
+                {
+                    string outputPage5 = "[{\"message\":{\"type\":\"error\",\"text\":\"Unable to display a chart due to invalid request parameter endDate\"}}]";
+                    context.Response.Write(outputPage5);
+                    return;
+                }
+            }
+            string qDataSourceId = context.Request.QueryString["datasourceid"];
+            if (!String.IsNullOrEmpty(qDataSourceId))
+            {
+                Guid outputGuid;
+                if (!Guid.TryParse(qDataSourceId, out outputGuid))
+                {
+                    string outputPage3 = "[{\"message\":{\"type\":\"error\",\"text\":\"Unable to display a chart due to invalid request parameter datasourceid - " + qDataSourceId + "\"}}]";
+                    context.Response.Write(outputPage3);
+                    return;
+                }
+            }
+            
+            if (!String.IsNullOrEmpty(wrongParam))
+            {
+                string outputPage5 = "[{\"message\":{\"type\":\"error\",\"text\":\"Unable to display a chart due to unknown request parameter: " + wrongParam + "\"}}]";
+                context.Response.Write(outputPage5);
+                return;
+            }
+
+            try
+            {
+                string responseJson = MLHelper.ReadDashboardData(qType, qComponentid, qStart, qEnd, qDataSourceId);
+                context.Response.Write(responseJson);
+            }
+            catch (ServiceNotFoundException)
+            {
+                string outputPage3 = "[{\"message\":{\"type\":\"error\",\"text\":\"Unable to display a chart due to unavailable remote AI server\"}}]";
+                context.Response.Write(outputPage3);
+            }
+            catch (DataNotFoundException)
+            {
+                context.Response.Write("[]");
+            }
+            catch (Exception ex)
+            {
+                string outputPage = "[{\"message\":{\"type\":\"error\",\"text\":\"Unable to display a chart due to server error: " + ex.ToString() + "\"}}]";
+                context.Response.Write(outputPage);
+            }
+        }
+    }
+}
