@@ -1,5 +1,4 @@
 using Sitecore.Analytics;
-using Sitecore.Analytics.Core;
 using Sitecore.Data.Items;
 using Sitecore.ML.Extension.ConfigMgmt;
 using Sitecore.ML.Extension.Rule.Actions;

@@ -229,7 +229,7 @@ namespace Sitecore.ML.Extension.Pipeline
                         {
                             isMLPage = true;
                             MLActionType mlActionType = (MLActionType)customValues["ActionType"];
-                            string type = (mlActionType == MLActionType.RandomPick) ? "RandomPick" : "Scored";
+                            string type = (mlActionType == MLActionType.Random) ? "RandomPick" : "Scored";
                             string cPath = (string)customValues["CompId"];
                             string rPath = (string)customValues["RuleId"];
                             string itemId = (string)customValues["CompItemId"];

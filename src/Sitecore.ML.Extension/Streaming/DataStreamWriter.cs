@@ -46,6 +46,10 @@ namespace Sitecore.ML.Extension.Streaming
 				return;
 			}
 			List<IDataStreamWriter> list = new List<IDataStreamWriter>();
+			if (!string.IsNullOrEmpty(setting2) && !string.IsNullOrEmpty(setting3))
+			{
+				list.Add(new AwsDataStreamWriter(setting, setting2, setting3));
+			}
 			if (!string.IsNullOrEmpty(setting4) && !string.IsNullOrEmpty(setting5))
 			{
 				AzureDataStreamWriter item = new AzureDataStreamWriter(setting, setting4, setting5);

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Sitecore.Analytics.Data;
 using Sitecore.Analytics.Model;
 using Sitecore.Analytics.XConnect.DataAccess.Pipelines.ConvertToXConnectEventPipeline;
 using Sitecore.XConnect;

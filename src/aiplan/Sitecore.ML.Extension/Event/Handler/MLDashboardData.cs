@@ -2,13 +2,11 @@ using Sitecore.ML.Extension.Rule.Actions;
 using Sitecore.ML.Extension.RestApi.Ex;
 using Sitecore.Analytics.Data;
 using Sitecore.Data;
-using Sitecore.Data.DataProviders.Sql;
 using Sitecore.Data.Items;
 using Sitecore.Diagnostics;
 using System.Web;
 using System.Web.Mvc;
 using System.Web.SessionState;
-using Sitecore.Data.Managers;
 using System;
 using System.Collections.Generic;
 

@@ -1,6 +1,5 @@
 using Sitecore.Analytics.Data;
 using Sitecore.Data;
-using Sitecore.Data.DataProviders.Sql;
 using Sitecore.Data.Items;
 using Sitecore.Diagnostics;
 using Sitecore.ML.Extension.Rule.Actions;
@@ -8,7 +7,6 @@ using Sitecore.ML.Extension.Rule.Actions;
 using System.Web;
 using System.Web.Mvc;
 using System.Web.SessionState;
-using Sitecore.Data.Managers;
 
 namespace Sitecore.ML.Extension.Event.Handler
 {                    

@@ -10,7 +10,6 @@ using Newtonsoft.Json;
 using Sitecore.Analytics;
 using Sitecore.Analytics.Data;
 using Sitecore.Analytics.Model;
-using Sitecore.Analytics.Processing;
 using Sitecore.Analytics.Tracking;
 using Sitecore.Caching;
 using Sitecore.Configuration;
@@ -37,9 +36,7 @@ using Sitecore.Xdb.Common.Web;
 using Sitecore.Xdb.Common.Web.Synchronous;
 using ContactIdentifier = Sitecore.XConnect.ContactIdentifier;
 using Contact = Sitecore.XConnect.Contact;
-using Sitecore.Analytics.Aggregation.XConnect;
 using Sitecore.ML.Extension.Streaming;
-using Sitecore.Analytics.Core;
 
 namespace Sitecore.ML.Extension.Rule.Actions
 {

@@ -1,0 +1,9 @@
+namespace Sitecore.ML.Extension.Telemetry
+{
+	public enum SeverityLevel
+	{
+		Info,
+		Warn,
+		Error
+	}
+}
