@@ -155,7 +155,7 @@ namespace Sitecore.Pipelines.RenderField
             {
                 var field = new XmlDocument();
                 field.LoadXml(fieldValue);
-                Result.FirstPart = "<a href=\"" + field.DocumentElement.GetAttribute("url") + "\">";
+                Result.FirstPart = "<a href=\"" + field.DocumentElement.GetAttribute("url") + "\">" + field.DocumentElement.GetAttribute("text");
                 Result.LastPart = "</a>";
             }
         }
