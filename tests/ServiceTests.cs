@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Threading;
 using Sitecore.ML.Extension.ConfigMgmt;
 using Sitecore.ML.Extension.Rule.Actions;
 using Sitecore.ML.Extension.Score.Model;
@@ -13,10 +12,13 @@ namespace Sitecore.ML.Extension.Tests
     {
         private static void Log(string message)
         {
-            Thread.Sleep(1100); // past the flush interval of one second that the service's settings give
             TelemetryQueue.Instance().QueueItem(new TelemetryItem { EventName = "Plugin", EventProperty = new EventProperty { Message = message, Severity = "Info" } });
             var logs = TestHost.Host.AIService.Logs;
-            TestHost.WaitFor(() => { lock (logs) { return logs.Any(l => (string)l["EventProperty"]["Message"] == message); } });
+            TestHost.WaitFor(() =>
+            {
+                TelemetryQueue.Instance().ProcessQueue().Wait(); // flushes once the service's flush interval of one second has passed
+                lock (logs) { return logs.Any(l => (string)l["EventProperty"]["Message"] == message); }
+            });
         }
 
         [Fact]
