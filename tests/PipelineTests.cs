@@ -88,7 +88,7 @@ namespace Sitecore.ML.Extension.Tests
             Assert.Equal(host.AIService.Url, MLConfigSetting._MLConfigSetting.GetSetting(MLConfigSetting.KeyServiceBaseUrl));
             Assert.True(MLConfigSetting._MLConfigSetting.GetBoolSetting(MLConfigSetting.KeyAILiteVersion));
             Assert.Contains("name=\"MLConfigSetting.Service.BaseUrl\" value=\"" + host.AIService.Url + "\"", File.ReadAllText(TestHost.SettingsFile));
-            TestHost.WaitFor(() => TestHost.Count("GET /api/getComponentMapping") > mappingRequests);
+            TestHost.WaitFor(() => TestHost.Count("GET /api/getComponentMapping") > mappingRequests && MLComponentSetting._MLComponentSetting.Loaded);
             Assert.Equal(testsRequests + 1, TestHost.Count("GET /api/getComponentTests"));
             TestHost.WaitFor(() => MLComponentSetting.GetMappedComponent("a0000000-0000-0000-0000-000000000002_c0000000-0000-0000-0000-000000000001_11111111-1111-1111-1111-111111111111") != null);
 

@@ -32,6 +32,7 @@ namespace Sitecore.ML.Extension.Tests
         // Runs the initialize pipeline from a plug-in that has loaded nothing yet, with the given config service token.
         public static void Initialize(string configToken)
         {
+            Thread.Sleep(300); // lets a component settings load that an earlier start left running end first
             MLConfigSetting._MLConfigSetting.Loaded = false;
             MLConfigSetting._MLConfigSetting.SettinsMap = new Dictionary<string, string>();
             MLComponentSetting._MLComponentSetting.Loaded = false;
