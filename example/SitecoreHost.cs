@@ -76,7 +76,7 @@ namespace Sitecore.ML.Extension.Example
             Item home = Web.AddItem("Home", content, HomeId);
             Web.AddItem("Offers", home, OffersId);
             Item banners = Web.AddItem("Banners", Web.AddItem("Data", content), BannersId);
-            var template = new TemplateItem(new TemplateFieldItem(LinkFieldId, "Link", "General Link"));
+            var template = new TemplateItem(new TemplateFieldItem(LinkFieldId, "General Link"));
             foreach (var season in new[] { "Spring", "Summer", "Autumn" })
             {
                 Item variation = Web.AddItem(season, banners, new ID("{B0000000-0000-0000-0000-00000000001" + (banners.Children.Count() + 1) + "}"), template);

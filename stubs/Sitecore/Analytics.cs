@@ -109,8 +109,6 @@ namespace Sitecore.Analytics.Model
         public string Country { get; set; } = "";
 
         public string Region { get; set; } = "";
-
-        public string City { get; set; } = "";
     }
 
     public class BrowserData

@@ -92,10 +92,7 @@ namespace Sitecore.Caching
 
         public Cache(string name, long maxSize)
         {
-            Name = name;
         }
-
-        public string Name { get; }
 
         public object GetValue(string key)
         {
@@ -245,7 +242,7 @@ namespace Sitecore.Data
         // Host side: puts an item into this database, under a parent item when one is given.
         public Item AddItem(string name, Item parent = null, ID id = null, TemplateItem template = null)
         {
-            var item = new Item(id ?? ID.NewID, name, this, parent, template ?? new TemplateItem());
+            var item = new Item(id ?? ID.NewID, name, parent, template ?? new TemplateItem());
             _items[item.ID] = item;
             return item;
         }
@@ -280,11 +277,10 @@ namespace Sitecore.Data.Items
     {
         private readonly List<Item> _children = new List<Item>();
 
-        internal Item(ID id, string name, Database database, Item parent, TemplateItem template)
+        internal Item(ID id, string name, Item parent, TemplateItem template)
         {
             ID = id;
             Name = name;
-            Database = database;
             Parent = parent;
             Template = template;
             Paths = new ItemPath(this);
@@ -294,8 +290,6 @@ namespace Sitecore.Data.Items
         public ID ID { get; }
 
         public string Name { get; }
-
-        public Database Database { get; }
 
         public Item Parent { get; }
 
@@ -334,16 +328,13 @@ namespace Sitecore.Data.Items
 
     public class TemplateFieldItem
     {
-        public TemplateFieldItem(ID id, string name, string type)
+        public TemplateFieldItem(ID id, string type)
         {
             ID = id;
-            Name = name;
             Type = type;
         }
 
         public ID ID { get; }
-
-        public string Name { get; }
 
         public string Type { get; }
     }

@@ -114,11 +114,8 @@ namespace Sitecore.XConnect
     {
         public InteractionReference(ContactReference contact, Guid id)
         {
-            Contact = contact;
             Id = id;
         }
-
-        public ContactReference Contact { get; }
 
         public Guid Id { get; }
 
@@ -127,9 +124,7 @@ namespace Sitecore.XConnect
 
     public class ExpandOptions
     {
-        public ExpandOptions(params string[] facetKeys) { FacetKeys = facetKeys; }
-
-        public string[] FacetKeys { get; }
+        public ExpandOptions(params string[] facetKeys) { }
     }
 
     public class ContactExpandOptions : ExpandOptions
@@ -144,7 +139,6 @@ namespace Sitecore.XConnect
 
     public class XdbExecutionException : Exception
     {
-        public XdbExecutionException(string message) : base(message) { }
     }
 
     public interface IXdbContext : IDisposable
