@@ -106,6 +106,26 @@ namespace Sitecore.ML.Extension.Tests
         }
 
         [Fact]
+        public void TheFailoverScoreServiceAnswersWhenTheMainOneIsDown()
+        {
+            var host = Visit();
+            MLConfigSetting._MLConfigSetting.AddOrUpdateSetting(MLConfigSetting.KeyServiceBaseUrl, host.AIService.Url + "/down");
+            MLConfigSetting._MLConfigSetting.AddOrUpdateSetting(MLConfigSetting.KeyServiceBaseUrlFailover, host.AIService.Url);
+            MLHelper.UpdateConfigSetting();
+            try
+            {
+                Assert.Equal(new ID(Variations[1]), new ID(host.Render(SitecoreHost.MLRenderingId)));
+                Assert.Contains("POST /down/api/getScore", host.AIService.Requests);
+            }
+            finally
+            {
+                MLConfigSetting._MLConfigSetting.AddOrUpdateSetting(MLConfigSetting.KeyServiceBaseUrl, host.AIService.Url);
+                MLConfigSetting._MLConfigSetting.AddOrUpdateSetting(MLConfigSetting.KeyServiceBaseUrlFailover, "");
+                MLHelper.UpdateConfigSetting();
+            }
+        }
+
+        [Fact]
         public void ARevokedCellIsDrawnAgain()
         {
             var host = Visit();
