@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
@@ -91,38 +92,23 @@ namespace Sitecore.ML.Extension.Tests
         public void TheDefaultScoreIsUsedWhenTheScoreServiceFails()
         {
             var host = Visit();
-            MLConfigSetting._MLConfigSetting.AddOrUpdateSetting(MLConfigSetting.KeyServiceToken, "wrong-token");
-            MLHelper.UpdateConfigSetting();
-            try
+            TestHost.WithSettings(new Dictionary<string, string> { [MLConfigSetting.KeyServiceToken] = "wrong-token" }, MLHelper.UpdateConfigSetting, () =>
             {
                 Assert.Equal(new ID(Variations[2]), new ID(host.Render(SitecoreHost.MLRenderingId)));
                 Assert.Equal("Default", ViewedEvent().CustomValues["MLModelId"]);
-            }
-            finally
-            {
-                MLConfigSetting._MLConfigSetting.AddOrUpdateSetting(MLConfigSetting.KeyServiceToken, host.AIService.Token);
-                MLHelper.UpdateConfigSetting();
-            }
+            });
         }
 
         [Fact]
         public void TheFailoverScoreServiceAnswersWhenTheMainOneIsDown()
         {
             var host = Visit();
-            MLConfigSetting._MLConfigSetting.AddOrUpdateSetting(MLConfigSetting.KeyServiceBaseUrl, host.AIService.Url + "/down");
-            MLConfigSetting._MLConfigSetting.AddOrUpdateSetting(MLConfigSetting.KeyServiceBaseUrlFailover, host.AIService.Url);
-            MLHelper.UpdateConfigSetting();
-            try
+            var settings = new Dictionary<string, string> { [MLConfigSetting.KeyServiceBaseUrl] = host.AIService.Url + "/down", [MLConfigSetting.KeyServiceBaseUrlFailover] = host.AIService.Url };
+            TestHost.WithSettings(settings, MLHelper.UpdateConfigSetting, () =>
             {
                 Assert.Equal(new ID(Variations[1]), new ID(host.Render(SitecoreHost.MLRenderingId)));
                 Assert.Contains("POST /down/api/getScore", host.AIService.Requests);
-            }
-            finally
-            {
-                MLConfigSetting._MLConfigSetting.AddOrUpdateSetting(MLConfigSetting.KeyServiceBaseUrl, host.AIService.Url);
-                MLConfigSetting._MLConfigSetting.AddOrUpdateSetting(MLConfigSetting.KeyServiceBaseUrlFailover, "");
-                MLHelper.UpdateConfigSetting();
-            }
+            });
         }
 
         [Fact]

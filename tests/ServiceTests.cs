@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Sitecore.ML.Extension.ConfigMgmt;
 using Sitecore.ML.Extension.Rule.Actions;
@@ -13,12 +14,7 @@ namespace Sitecore.ML.Extension.Tests
         private static void Log(string message)
         {
             TelemetryQueue.Instance().QueueItem(new TelemetryItem { EventName = "Plugin", EventProperty = new EventProperty { Message = message, Severity = "Info" } });
-            var logs = TestHost.Host.AIService.Logs;
-            TestHost.WaitFor(() =>
-            {
-                TelemetryQueue.Instance().ProcessQueue().Wait(); // flushes once the service's flush interval of one second has passed
-                lock (logs) { return logs.Any(l => (string)l["EventProperty"]["Message"] == message); }
-            });
+            TestHost.WaitForLog(l => (string)l["EventProperty"]["Message"] == message);
         }
 
         [Fact]
@@ -27,20 +23,12 @@ namespace Sitecore.ML.Extension.Tests
             var host = TestHost.Started();
             Log("main " + Guid.NewGuid());
 
-            MLConfigSetting._MLConfigSetting.AddOrUpdateSetting(MLConfigSetting.KeyLoggingBaseUrl, host.AIService.Url + "/down");
-            MLConfigSetting._MLConfigSetting.AddOrUpdateSetting(MLConfigSetting.KeyLoggingBaseUrlFailover, host.AIService.Url);
-            TelemetryQueue.UpdateConfigSetting();
-            try
+            var settings = new Dictionary<string, string> { [MLConfigSetting.KeyLoggingBaseUrl] = host.AIService.Url + "/down", [MLConfigSetting.KeyLoggingBaseUrlFailover] = host.AIService.Url };
+            TestHost.WithSettings(settings, TelemetryQueue.UpdateConfigSetting, () =>
             {
                 Log("failover " + Guid.NewGuid());
                 Assert.Contains("POST /down/api/postlog", host.AIService.Requests);
-            }
-            finally
-            {
-                MLConfigSetting._MLConfigSetting.AddOrUpdateSetting(MLConfigSetting.KeyLoggingBaseUrl, host.AIService.Url);
-                MLConfigSetting._MLConfigSetting.AddOrUpdateSetting(MLConfigSetting.KeyLoggingBaseUrlFailover, "");
-                TelemetryQueue.UpdateConfigSetting();
-            }
+            });
         }
 
         [Fact]

@@ -7,7 +7,9 @@ using Sitecore.Analytics;
 using Sitecore.Analytics.Data;
 using Sitecore.Configuration;
 using Sitecore.ML.Extension.ConfigMgmt;
+using Newtonsoft.Json.Linq;
 using Sitecore.ML.Extension.Example;
+using Sitecore.ML.Extension.Telemetry;
 using Sitecore.Pipelines;
 using Xunit;
 
@@ -59,6 +61,31 @@ namespace Sitecore.ML.Extension.Tests
         public static IEnumerable<PageEventData> PageEvents(string name)
         {
             return Tracker.Current.Interaction.GetPages().SelectMany(p => p.PageEvents).Where(e => e.Name == name).ToList();
+        }
+
+        // Runs the body with the given plug-in settings, read anew by refresh, then puts the earlier values back.
+        public static void WithSettings(Dictionary<string, string> settings, Action refresh, Action body)
+        {
+            var earlier = settings.Keys.ToDictionary(k => k, k => MLConfigSetting._MLConfigSetting.GetSetting(k));
+            foreach (var setting in settings) { MLConfigSetting._MLConfigSetting.AddOrUpdateSetting(setting.Key, setting.Value); }
+            refresh();
+            try { body(); }
+            finally
+            {
+                foreach (var setting in earlier) { MLConfigSetting._MLConfigSetting.AddOrUpdateSetting(setting.Key, setting.Value); }
+                refresh();
+            }
+        }
+
+        // Waits for a telemetry item to reach the logging service, flushing the queue once its interval has passed.
+        public static void WaitForLog(Func<JToken, bool> match)
+        {
+            var logs = Host.AIService.Logs;
+            WaitFor(() =>
+            {
+                TelemetryQueue.Instance().ProcessQueue().Wait();
+                lock (logs) { return logs.Any(match); }
+            });
         }
 
         public static void WaitFor(Func<bool> condition)
