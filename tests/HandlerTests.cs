@@ -14,18 +14,21 @@ namespace Sitecore.ML.Extension.Tests
             var host = TestHost.Host;
             host.StartVisit(SitecoreHost.HomeId);
 
-            var response = host.Request("/Event/Handler/TrackedLinkHandler.ashx?url=http%3a%2f%2fx.test%2fa%3fb%3d1&iid={B0000000-0000-0000-0000-000000000012}", new StringWriter());
+            var response = host.Request("/Event/Handler/TrackedLinkHandler.ashx?url=http%3a%2f%2fwww.example.com%2fsummer%3fcampaign%3dsummer&iid={B0000000-0000-0000-0000-000000000012}", new StringWriter());
 
             Assert.Equal(302, response.StatusCode);
-            Assert.Equal("http://x.test/a?b=1", response.RedirectLocation);
+            Assert.Equal("http://www.example.com/summer?campaign=summer", response.RedirectLocation);
             var goal = Tracker.Current.CurrentPage.PageEvents.Single();
             Assert.Equal(Constants.SitecoreAIClickedGoalId, goal.PageEventDefinitionId);
             Assert.True(goal.IsGoal);
             Assert.Equal("b0000000-0000-0000-0000-000000000012", goal.Data);
 
-            response = host.Request("/Event/Handler/TrackedLinkHandler.ashx?iid={B0000000-0000-0000-0000-000000000012}", new StringWriter());
-            Assert.Equal(200, response.StatusCode);
-            Assert.Single(Tracker.Current.CurrentPage.PageEvents);
+            foreach (var query in new[] { "iid={B0000000-0000-0000-0000-000000000012}", "url=http%3a%2f%2fx.test%2f&iid={B0000000-0000-0000-0000-000000000012}", "url=http%3a%2f%2fwww.example.com%2fsummer%3fcampaign%3dsummer&iid={B0000000-0000-0000-0000-000000000011}" })
+            {
+                response = host.Request("/Event/Handler/TrackedLinkHandler.ashx?" + query, new StringWriter());
+                Assert.Equal(200, response.StatusCode);
+                Assert.Single(Tracker.Current.CurrentPage.PageEvents);
+            }
         }
 
         private static string Dashboard(string query, bool authenticated = true)
@@ -50,6 +53,9 @@ namespace Sitecore.ML.Extension.Tests
         [InlineData("type=Traffic&end=not-a-date", "invalid request parameter endDate")]
         [InlineData("type=Traffic&datasourceid=x", "invalid request parameter datasourceid - x")]
         [InlineData("type=Traffic&foo=1", "unknown request parameter: foo")]
+        [InlineData("type=a%22b", "invalid request parameter type - a\\\"b")]
+        [InlineData("type=Traffic&componentid=a%22b&%3ci%3e=1", "invalid request parameter componentid - a\\\"b")]
+        [InlineData("type=Traffic&%3ci%3e=1", "unknown request parameter: \\u003ci\\u003e")]
         public void DashboardDataRefusesABadRequest(string query, string error)
         {
             Assert.Equal("[{\"message\":{\"type\":\"error\",\"text\":\"Unable to display a chart due to " + error + "\"}}]", Dashboard(query));

@@ -65,7 +65,7 @@ namespace Sitecore.ML.Extension.Event.Handler
             string qType = context.Request.QueryString["type"];
             if (String.IsNullOrEmpty(qType) || !TypeList.Contains(qType))
             {
-                string outputPage2 = "[{\"message\":{\"type\":\"error\",\"text\":\"Unable to display a chart due to invalid request parameter type - " + qType + "\"}}]";
+                string outputPage2 = "[{\"message\":{\"type\":\"error\",\"text\":\"Unable to display a chart due to invalid request parameter type - " + HttpUtility.JavaScriptStringEncode(qType) + "\"}}]";
                 context.Response.Write(outputPage2);
                 return;
             }
@@ -75,7 +75,7 @@ namespace Sitecore.ML.Extension.Event.Handler
                 long outComponentid;
                 if (!Int64.TryParse(qComponentid, out outComponentid))
                 {
-                    string outputPage3 = "[{\"message\":{\"type\":\"error\",\"text\":\"Unable to display a chart due to invalid request parameter componentid - " + qComponentid + "\"}}]";
+                    string outputPage3 = "[{\"message\":{\"type\":\"error\",\"text\":\"Unable to display a chart due to invalid request parameter componentid - " + HttpUtility.JavaScriptStringEncode(qComponentid) + "\"}}]";
                     context.Response.Write(outputPage3);
                     return;
                 }
@@ -83,7 +83,7 @@ namespace Sitecore.ML.Extension.Event.Handler
             string qStart = context.Request.QueryString["start"];
             if (!String.IsNullOrEmpty(qStart) && qStart.Length > 24)
             {
-                string outputPage4 = "[{\"message\":{\"type\":\"error\",\"text\":\"Unable to display a chart due to invalid request parameter startDate - " + qStart + "\"}}]";
+                string outputPage4 = "[{\"message\":{\"type\":\"error\",\"text\":\"Unable to display a chart due to invalid request parameter startDate - " + HttpUtility.JavaScriptStringEncode(qStart) + "\"}}]";
                 context.Response.Write(outputPage4);
                 return;
             }
@@ -103,7 +103,7 @@ namespace Sitecore.ML.Extension.Event.Handler
             string qEnd = context.Request.QueryString["end"];
             if (!String.IsNullOrEmpty(qEnd) && qEnd.Length > 24)
             {
-                string outputPage5 = "[{\"message\":{\"type\":\"error\",\"text\":\"Unable to display a chart due to invalid request parameter endDate - " + qEnd + "\"}}]";
+                string outputPage5 = "[{\"message\":{\"type\":\"error\",\"text\":\"Unable to display a chart due to invalid request parameter endDate - " + HttpUtility.JavaScriptStringEncode(qEnd) + "\"}}]";
                 context.Response.Write(outputPage5);
                 return;
             }
@@ -127,7 +127,7 @@ namespace Sitecore.ML.Extension.Event.Handler
                 Guid outputGuid;
                 if (!Guid.TryParse(qDataSourceId, out outputGuid))
                 {
-                    string outputPage3 = "[{\"message\":{\"type\":\"error\",\"text\":\"Unable to display a chart due to invalid request parameter datasourceid - " + qDataSourceId + "\"}}]";
+                    string outputPage3 = "[{\"message\":{\"type\":\"error\",\"text\":\"Unable to display a chart due to invalid request parameter datasourceid - " + HttpUtility.JavaScriptStringEncode(qDataSourceId) + "\"}}]";
                     context.Response.Write(outputPage3);
                     return;
                 }
@@ -135,7 +135,7 @@ namespace Sitecore.ML.Extension.Event.Handler
             
             if (!String.IsNullOrEmpty(wrongParam))
             {
-                string outputPage5 = "[{\"message\":{\"type\":\"error\",\"text\":\"Unable to display a chart due to unknown request parameter: " + wrongParam + "\"}}]";
+                string outputPage5 = "[{\"message\":{\"type\":\"error\",\"text\":\"Unable to display a chart due to unknown request parameter: " + HttpUtility.JavaScriptStringEncode(wrongParam) + "\"}}]";
                 context.Response.Write(outputPage5);
                 return;
             }

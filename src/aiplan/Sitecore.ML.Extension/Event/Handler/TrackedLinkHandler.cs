@@ -7,6 +7,7 @@ using Sitecore.ML.Extension.Rule.Actions;
 using System.Web;
 using System.Web.Mvc;
 using System.Web.SessionState;
+using System.Xml;
 
 namespace Sitecore.ML.Extension.Event.Handler
 {                    
@@ -28,11 +29,33 @@ namespace Sitecore.ML.Extension.Event.Handler
                 return;
 
             var variationId = context.Request.QueryString["iid"];
+            if (!IsTrackedLinkOfItem(targetUrl, variationId))
+                return;
             TriggerSitecoreAIClickedGoal(variationId);
             HttpContext.Current.Response.Redirect(targetUrl);
         }
 
         
+        // Redirects only to a tracked external link that the variation item holds, as AIRedirectOnLink rendered it
+        private bool IsTrackedLinkOfItem(string targetUrl, string variationId)
+        {
+            var item = string.IsNullOrEmpty(variationId) ? null : Context.Database.GetItem(variationId);
+            if (item == null) return false;
+
+            foreach (ID fieldId in item.InnerData.Fields.GetFieldIDs())
+            {
+                var fieldValue = item.InnerData.Fields[fieldId];
+                if (!fieldValue.StartsWith("<link") || !fieldValue.Contains("sc_ai_trk")) continue;
+
+                XmlDocument xmlDoc = new XmlDocument();
+                xmlDoc.XmlResolver = null;
+                xmlDoc.LoadXml(fieldValue);
+                var url = xmlDoc.DocumentElement.GetAttribute("url");
+                if (url.Replace("?sc_ai_trk&", "?").Replace("?sc_ai_trk", "").Replace("&sc_ai_trk", "") == targetUrl) return true;
+            }
+            return false;
+        }
+
         private void TriggerSitecoreAIClickedGoal(string variationId)
         {
             var goalId = new ID(Constants.SitecoreAIClickedGoalId);
