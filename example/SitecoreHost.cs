@@ -100,12 +100,12 @@ namespace Sitecore.ML.Extension.Example
             Tracker.Current.Interaction.NewPage(pageId.Guid);
         }
 
-        // Renders a rendering of the Banners datasource whose personalisation rule holds the ML condition and the ML
-        // action, and returns the datasource that the rule chose.
-        public string Render(string renderingId, RuleCondition<ConditionalRenderingsRuleContext> condition = null, ID ruleId = null)
+        // Renders a rendering of the Banners datasource (or the given one) whose personalisation rule holds the ML condition
+        // and the ML action, and returns the datasource that the rule chose.
+        public string Render(string renderingId, RuleCondition<ConditionalRenderingsRuleContext> condition = null, ID ruleId = null, string datasource = null)
         {
             var reference = new RenderingReference { Database = Web, UniqueId = renderingId, Placeholder = "main" };
-            reference.Settings.DataSource = BannersId.ToString();
+            reference.Settings.DataSource = datasource ?? BannersId.ToString();
             var rule = new Rule<ConditionalRenderingsRuleContext> { Condition = condition ?? new MachineLearningCondition<ConditionalRenderingsRuleContext>() };
             rule.UniqueId = ruleId ?? rule.UniqueId;
             rule.Actions.Add(new MachineLearningAction<ConditionalRenderingsRuleContext>());

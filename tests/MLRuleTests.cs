@@ -112,6 +112,45 @@ namespace Sitecore.ML.Extension.Tests
         }
 
         [Fact]
+        public void TheScoreRequestCarriesTheVisitorsIPv6Address()
+        {
+            var host = Visit();
+            Tracker.Current.Interaction.Ip = System.Net.IPAddress.Parse("2001:db8::1").GetAddressBytes();
+
+            host.Render(SitecoreHost.MLRenderingId);
+
+            Assert.Equal("2001:db8::1", (string)host.AIService.ScoreRequests.Last()["IP"]);
+        }
+
+        [Fact]
+        public void AFailedReloadLongAfterTheLastSuccessWaitsBeforeTheNextCall()
+        {
+            var host = Visit();
+            host.Render(SitecoreHost.MLRenderingId);
+            var loadStatus = MLHelper.GetCurrentLoadStatus(1);
+            loadStatus.RecentSuccess = DateTime.UtcNow.AddDays(-1);
+            loadStatus.NextReload = DateTime.UtcNow;
+            TestHost.WithSettings(new Dictionary<string, string> { [MLConfigSetting.KeyServiceToken] = "wrong-token" }, MLHelper.UpdateConfigSetting, () =>
+            {
+                host.Render(SitecoreHost.MLRenderingId);
+                int scoreCalls = TestHost.Count("POST /api/getScore");
+
+                host.Render(SitecoreHost.MLRenderingId);
+
+                Assert.Equal(scoreCalls, TestHost.Count("POST /api/getScore"));
+            });
+        }
+
+        [Fact]
+        public void ARuleOnAMissingDatasourceKeepsIt()
+        {
+            var host = Visit();
+            string missing = new ID(Guid.NewGuid()).ToString();
+
+            Assert.Equal(missing, host.Render("{C0000000-0000-0000-0000-000000000005}", datasource: missing));
+        }
+
+        [Fact]
         public void ARevokedCellIsDrawnAgain()
         {
             var host = Visit();
@@ -140,7 +179,7 @@ namespace Sitecore.ML.Extension.Tests
             var host = Visit();
             string shown = host.Render(SitecoreHost.MLRenderingId);
             Tracker.Current.Interaction.NewPage(Guid.Empty);
-            host.Request("/Event/Handler/TrackedLinkHandler.ashx?url=http%3a%2f%2fx.test%2f&iid=" + new ID(shown), new StringWriter());
+            host.Request("/Event/Handler/TrackedLinkHandler.ashx?url=http%3a%2f%2fwww.example.com%2fsummer%3fcampaign%3dsummer&iid=" + new ID(shown), new StringWriter());
             Tracker.Current.Interaction.NewPage(SitecoreHost.OffersId.Guid);
 
             host.RunPipeline("sessionEnd", new PipelineArgs());

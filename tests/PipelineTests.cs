@@ -1,10 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using Sitecore.Analytics;
 using Sitecore.Analytics.XConnect.DataAccess.Pipelines.ConvertToXConnectEventPipeline;
+using Sitecore.Data;
 using Sitecore.ML.Extension.Collection.Model;
 using Sitecore.ML.Extension.ConfigMgmt;
 using Sitecore.ML.Extension.Event.Model;
@@ -116,6 +118,40 @@ namespace Sitecore.ML.Extension.Tests
             Assert.Equal(testsRequests, TestHost.Count("GET /api/getComponentTests"));
         }
 
+        [Fact]
+        public void SettingsAreSavedWhileABackgroundLoadChangesThem()
+        {
+            TestHost.Started();
+            string file = Path.GetTempFileName();
+            bool done = false;
+            var loader = System.Threading.Tasks.Task.Run(() =>
+            {
+                for (int i = 0; !Volatile.Read(ref done); i++) { MLConfigSetting._MLConfigSetting.AddOrUpdateSetting(MLConfigSetting.KeyPrefix + "Timestamp", i); }
+            });
+            try
+            {
+                for (int i = 0; i < 50; i++) { SettingLoader.WriteSetting(file); }
+            }
+            finally
+            {
+                Volatile.Write(ref done, true);
+                loader.Wait();
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
+        public void ComponentSettingsComeFromTheFailoverServiceWhenTheMainOneIsDown()
+        {
+            var host = TestHost.Started();
+            int testsRequests = TestHost.Count("GET /api/getComponentTests");
+            var settings = new Dictionary<string, string> { [MLConfigSetting.KeyServiceBaseUrl] = host.AIService.Url + "/down", [MLConfigSetting.KeyServiceBaseUrlFailover] = host.AIService.Url };
+            TestHost.WithSettings(settings, () => { }, () => MLComponentSetting.LoadSettingsFromService().Wait());
+
+            Assert.Contains("GET /down/api/getComponentTests", host.AIService.Requests);
+            Assert.Equal(testsRequests + 1, TestHost.Count("GET /api/getComponentTests"));
+        }
+
         private static JObject EndSession()
         {
             var host = TestHost.Host;
@@ -143,6 +179,19 @@ namespace Sitecore.ML.Extension.Tests
             Assert.Equal(new[] { "a0000000-0000-0000-0000-000000000001", "a0000000-0000-0000-0000-000000000002" }, interaction["WebPages"].Select(p => (string)p["Pid"]));
             Assert.Equal("ML_Segment=gold", string.Join(";", interaction["CustomFields"].Select(f => f["Name"] + "=" + f["Value"])));
             Assert.False((bool)interaction["Bounced"]);
+        }
+
+        [Fact]
+        public void SessionEndStreamsAnMLPageThatIsNotInTheDatabase()
+        {
+            var host = TestHost.Started();
+            var pageId = new ID(Guid.NewGuid());
+            host.StartVisit(pageId);
+            host.Render(SitecoreHost.MLRenderingId);
+
+            var interaction = JObject.Parse((string)EndSession()["Data"]);
+
+            Assert.Equal(pageId.Guid.ToString(), (string)interaction["MLPages"].Single()["Pid"]);
         }
 
         [Fact]

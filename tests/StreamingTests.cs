@@ -1,7 +1,10 @@
+using System;
 using System.Collections.Generic;
+using System.Linq;
 using Sitecore.Analytics;
 using Sitecore.ML.Extension.ConfigMgmt;
 using Sitecore.ML.Extension.Example;
+using Sitecore.ML.Extension.Rule.Actions;
 using Sitecore.ML.Extension.Streaming;
 using Sitecore.Pipelines;
 using Xunit;
@@ -28,6 +31,25 @@ namespace Sitecore.ML.Extension.Tests
                 Assert.Equal(records + 1, host.AIService.KinesisRecords.Count);
                 TestHost.WaitForLog(l => (string)l["EventProperty"]["UniqueCode"] == "SC_PLG_6601");
             });
+        }
+
+        private static string StreamedPartitionKey(SitecoreHost host)
+        {
+            host.StartVisit(SitecoreHost.HomeId);
+            int records = host.AIService.KinesisRecords.Count;
+            host.RunPipeline("sessionEnd", new PipelineArgs());
+            return host.AIService.KinesisRecords.Count == records ? null : (string)host.AIService.KinesisRecords.Last()["PartitionKey"];
+        }
+
+        [Fact]
+        public void TheStreamFollowsTheTenantSetting()
+        {
+            var host = TestHost.Started();
+            Action refresh = () => { MLHelper.UpdateConfigSetting(); DataStreamWriter.UpdateConfigSetting(); };
+            TestHost.WithSettings(new Dictionary<string, string> { [MLConfigSetting.KeyTenantId] = "" }, refresh, () => Assert.Null(StreamedPartitionKey(host)));
+            Assert.StartsWith(host.AIService.TenantId + "_", StreamedPartitionKey(host));
+
+            TestHost.WithSettings(new Dictionary<string, string> { [MLConfigSetting.KeyTenantId] = "other-tenant" }, refresh, () => Assert.StartsWith("other-tenant_", StreamedPartitionKey(host)));
         }
     }
 }

@@ -47,6 +47,8 @@ namespace AIService
 
         public List<JToken> Variations { get; } = new List<JToken>();
 
+        public List<JObject> ScoreRequests { get; } = new List<JObject>();
+
         public List<JObject> KinesisRecords { get; } = new List<JObject>();
 
         public void Dispose()
@@ -90,7 +92,7 @@ namespace AIService
             }
             if (path == "/records" && request.HttpMethod == "GET")
             {
-                Reply(context.Response, 200, JToken.FromObject(new { Requests, Logs, Variations, KinesisRecords }));
+                Reply(context.Response, 200, JToken.FromObject(new { Requests, Logs, Variations, KinesisRecords, ScoreRequests }));
                 return;
             }
             if (path.StartsWith("/api/") && (request.Headers["TenantId"] != TenantId || request.Headers["Authorization"] != "Bearer " + Token))
@@ -108,6 +110,7 @@ namespace AIService
                 case "GET /api/getComponentMapping": answer = _data["ComponentMapping"]; break;
                 case "POST /api/getScore":
                     var scoreRequest = JObject.Parse(body);
+                    lock (ScoreRequests) { ScoreRequests.Add(scoreRequest); }
                     var score = _data["Scores"]?.FirstOrDefault(s => (string)s["TestId"] == (string)scoreRequest["TestId"] && (string)s["CellNumber"] == (string)scoreRequest["CellNumber"]);
                     if (score != null)
                     {

@@ -21,7 +21,7 @@ namespace Sitecore.ML.Extension
 		{
 			Datasource = datasource;
 			DatasourceItem = conditionalRenderingsRuleContext.Reference.Database.GetItem(datasource);
-			Children = DatasourceItem.GetChildren().ToArray();
+			Children = DatasourceItem == null ? new Item[0] : DatasourceItem.GetChildren().ToArray();
 			PageId = MLHelper.TrimBraceNToLower(Analytics.Tracker.Current.CurrentPage.Item.Id.ToString());
 			ComponentId = MLHelper.TrimBraceNToLower(conditionalRenderingsRuleContext.Reference.UniqueId);
 			RuleId = MLHelper.FindRuleIdInRuleContextByActionUid(conditionalRenderingsRuleContext, actionUniqueId);

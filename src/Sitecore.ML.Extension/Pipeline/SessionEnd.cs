@@ -132,8 +132,8 @@ namespace Sitecore.ML.Extension.Pipeline
                     TelemetryQueue.Instance().QueueItem(item);
 
                     Sitecore.Diagnostics.Log.Warn(telemetry, "SessionEnd");
+                    ClearCount();
                 }
-                ClearCount();
                 return;
             }
 
@@ -305,7 +305,10 @@ namespace Sitecore.ML.Extension.Pipeline
                     }
 
                     var itm = Sitecore.Data.Database.GetDatabase("web").GetItem(new Sitecore.Data.ID(replaceGuid));
-                    MLHelper.AddOrUpdateItemNames(replaceGuid, itm.Name);
+                    if (itm != null)
+                    {
+                        MLHelper.AddOrUpdateItemNames(replaceGuid, itm.Name);
+                    }
                 }
                 else
                 {

@@ -46,16 +46,16 @@ namespace Sitecore.ML.Extension.Streaming
 			{
 				return;
 			}
+			EventHubClient eventHubClient = null;
 			try
 			{
-				EventHubClient eventHubClient = EventHubClient.CreateFromConnectionString(_connectionString);
+				eventHubClient = EventHubClient.CreateFromConnectionString(_connectionString);
 				string s = JsonConvert.SerializeObject(changes);
 				EventData eventData = new EventData(Encoding.UTF8.GetBytes(s));
 				eventData.Properties["TenantId"] = _tenantId;
 				eventData.Properties["Id"] = id;
 				eventData.Properties["AiLite"] = (MLHelper._aiLiteVersion ? 1 : 0);
 				await eventHubClient.SendAsync(eventData, partitionKey);
-				await eventHubClient.CloseAsync();
 				Log.Info("Written to Azure event hub", "AzureDataStreamWriter");
 			}
 			catch (Exception ex)
@@ -76,6 +76,13 @@ namespace Sitecore.ML.Extension.Streaming
 				};
 				TelemetryQueue.Instance().QueueItem(ti);
 				Log.Error(text, ex, "AzureDataStreamWriter");
+			}
+			finally
+			{
+				if (eventHubClient != null)
+				{
+					await eventHubClient.CloseAsync();
+				}
 			}
 		}
 	}

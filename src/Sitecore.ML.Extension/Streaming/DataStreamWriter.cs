@@ -35,13 +35,14 @@ namespace Sitecore.ML.Extension.Streaming
 			if (string.IsNullOrEmpty(setting))
 			{
 				_streamWriters = new List<IDataStreamWriter>();
+				_tenantId = "";
 				return;
 			}
 			string setting2 = MLConfigSetting._MLConfigSetting.GetSetting("MLConfigSetting.AWS.Stream.Name");
 			string setting3 = MLConfigSetting._MLConfigSetting.GetSetting("MLConfigSetting.AWS.Region.Endpoint");
 			string setting4 = MLConfigSetting._MLConfigSetting.GetSetting("MLConfigSetting.Azure.EventHub.Name");
 			string setting5 = MLConfigSetting._MLConfigSetting.GetSetting("MLConfigSetting.Azure.EventHub.ConnectionString");
-			if (!(setting2 != _awsStreamName || setting3 != _awsRegionEndpoint || setting4 != _azureEventHubName || setting5 != _azureEventHubConnStr))
+			if (!(setting != _tenantId || setting2 != _awsStreamName || setting3 != _awsRegionEndpoint || setting4 != _azureEventHubName || setting5 != _azureEventHubConnStr))
 			{
 				return;
 			}

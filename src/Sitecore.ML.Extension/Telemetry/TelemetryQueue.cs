@@ -144,7 +144,6 @@ namespace Sitecore.ML.Extension.Telemetry
 					return;
 				}
 				obj = LiveQ;
-				LiveQ = new ConcurrentQueue<TelemetryItem>();
 			}
 			List<TelemetryItem> items = new List<TelemetryItem>();
 			while (true)

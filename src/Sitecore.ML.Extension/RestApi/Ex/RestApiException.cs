@@ -105,7 +105,7 @@ namespace Sitecore.ML.Extension.RestApi.Ex
                             _statusCode = exNotFound.HttpStatusCode,
                             _message = exNotFound.Message,
                             _exceptionType = exNotFound.ExceptionType,
-                            _exceptionStacktrace = exNotFound.StackTrace,
+                            _exceptionStacktrace = exNotFound.ExceptionStacktrace,
                             _messageDetail = exNotFound.MessageDetail,
                             _modelStateErrors = exNotFound.ModelStateErrors
                         };

@@ -74,9 +74,9 @@ namespace Sitecore.ML.Extension.ConfigMgmt
         }
         public static Component GetMappedComponent(string key)
         {
-            if (_MLComponentSetting.MLComponentMapping.ContainsKey(key))
+            if (_MLComponentSetting.MLComponentMapping.TryGetValue(key, out Component component))
             {
-                return _MLComponentSetting.MLComponentMapping[key];
+                return component;
             }
             return null;
         }
@@ -88,21 +88,19 @@ namespace Sitecore.ML.Extension.ConfigMgmt
 
         public static ABTest GetComponentTest(string key)
         {
-            if (_MLComponentSetting.MLComponentToTestMap.ContainsKey(key))
+            if (_MLComponentSetting.MLComponentToTestMap.TryGetValue(key, out int testId))
             {
-                int testId = _MLComponentSetting.MLComponentToTestMap[key];
-                if (_MLComponentSetting.MLTestMap.ContainsKey(testId))
+                if (_MLComponentSetting.MLTestMap.TryGetValue(testId, out ABTest test))
                 {
-                    return _MLComponentSetting.MLTestMap[testId];
+                    return test;
                 }
             }
             var allDataKey = (new Component("*", "*", "*")).Key();
-            if (_MLComponentSetting.MLComponentToTestMap.ContainsKey(allDataKey))
+            if (_MLComponentSetting.MLComponentToTestMap.TryGetValue(allDataKey, out int allDataTestId))
             {
-                int testId = _MLComponentSetting.MLComponentToTestMap[allDataKey];
-                if (_MLComponentSetting.MLTestMap.ContainsKey(testId))
+                if (_MLComponentSetting.MLTestMap.TryGetValue(allDataTestId, out ABTest test))
                 {
-                    return _MLComponentSetting.MLTestMap[testId];
+                    return test;
                 }
             }
             return null;
@@ -110,9 +108,9 @@ namespace Sitecore.ML.Extension.ConfigMgmt
 
         public static string GetDefaultScore(string componentKey)
         {
-            if (_MLComponentSetting.MLDefaultScoreMap.ContainsKey(componentKey))
+            if (_MLComponentSetting.MLDefaultScoreMap.TryGetValue(componentKey, out string defaultItemId))
             {
-                return _MLComponentSetting.MLDefaultScoreMap[componentKey];
+                return defaultItemId;
             }
             return null;
         }
@@ -301,10 +299,6 @@ namespace Sitecore.ML.Extension.ConfigMgmt
             bool loaded = await LoadOneTypeSettingFromOneService(type, baseUrl, tenantId, jwtToken, timeout);
             // if not loaded load from failover
             if (loaded)
-            {
-                return;
-            }
-            if (!String.IsNullOrEmpty(MLConfigSetting._MLConfigSetting.GetSetting("MLConfigSetting.Service.BaseUrl")))
             {
                 return;
             }

@@ -105,13 +105,16 @@ namespace Sitecore.ML.Extension.ConfigMgmt
 
 		public void AddOrUpdateSetting(string name, string value)
 		{
-			try
+			lock (SettinsMap)
 			{
-				SettinsMap.Add(name, value);
-			}
-			catch (ArgumentException)
-			{
-				SettinsMap[name] = value;
+				try
+				{
+					SettinsMap.Add(name, value);
+				}
+				catch (ArgumentException)
+				{
+					SettinsMap[name] = value;
+				}
 			}
 		}
 
@@ -132,9 +135,12 @@ namespace Sitecore.ML.Extension.ConfigMgmt
 
 		public string GetSetting(string name)
 		{
-			SettinsMap.TryGetValue(name, out string val);
+			lock (SettinsMap)
+			{
+				SettinsMap.TryGetValue(name, out string val);
 
-			return val;
+				return val;
+			}
 		}
 
 		public bool GetBoolSetting(string name)

@@ -239,17 +239,20 @@ namespace Sitecore.ML.Extension.ConfigMgmt
 			}
 
 			XmlNode settingsNode = doc.SelectSingleNode("/configuration/sitecore/settings");
-			foreach (var name in MLConfigSetting._MLConfigSetting.SettinsMap.Keys)
+			lock (MLConfigSetting._MLConfigSetting.SettinsMap)
 			{
-				var value = MLConfigSetting._MLConfigSetting.SettinsMap[name];
-				XmlNode settingNode = settingsNode.SelectSingleNode("setting[@name='" + name + "']");
-				if (settingNode == null)
+				foreach (var name in MLConfigSetting._MLConfigSetting.SettinsMap.Keys)
 				{
-					settingNode = Sitecore.Xml.XmlUtil.AddElement("setting", settingsNode);
-				}
+					var value = MLConfigSetting._MLConfigSetting.SettinsMap[name];
+					XmlNode settingNode = settingsNode.SelectSingleNode("setting[@name='" + name + "']");
+					if (settingNode == null)
+					{
+						settingNode = Sitecore.Xml.XmlUtil.AddElement("setting", settingsNode);
+					}
 
-				Sitecore.Xml.XmlUtil.SetAttribute("name", name, settingNode);
-				Sitecore.Xml.XmlUtil.SetAttribute("value", value, settingNode);
+					Sitecore.Xml.XmlUtil.SetAttribute("name", name, settingNode);
+					Sitecore.Xml.XmlUtil.SetAttribute("value", value, settingNode);
+				}
 			}
 
 			doc.Save(configFile);

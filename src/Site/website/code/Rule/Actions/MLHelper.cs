@@ -130,15 +130,16 @@ namespace Sitecore.ML.Extension.Rule.Actions
             }
             _numberInteractionToAlert = numberInteractions;
             string topPageIds = MLConfigSetting._MLConfigSetting.GetSetting("MLConfigSetting.TopWebPages");
-            _topPageIdSet = new HashSet<string>();
+            HashSet<string> topPageIdSet = new HashSet<string>();
             if (!string.IsNullOrEmpty(topPageIds))
             {
                 string[] ItemIdList = topPageIds.Split(',');
                 foreach (string ItemId in ItemIdList)
                 {
-                    _topPageIdSet.Add(ItemId.Trim().ToLowerInvariant());
+                    topPageIdSet.Add(ItemId.Trim().ToLowerInvariant());
                 }
             }
+            _topPageIdSet = topPageIdSet;
         }
 
         public static Guid GetXdbContactId(Sitecore.Analytics.Tracking.Contact contact)
@@ -160,6 +161,7 @@ namespace Sitecore.ML.Extension.Rule.Actions
             var identifier = new IdentifiedContactReference("xDB.Tracker", contactId.ToString("N"));
 
             var contact1 = SynchronousExtensions.SuspendContextLock<Contact>(() => xdbContext.GetContactAsync(identifier, new ContactExpandOptions()));
+            xdbContext.Dispose();
 
             if (contact1 != null && contact1.Id.HasValue)
             {
@@ -383,7 +385,7 @@ namespace Sitecore.ML.Extension.Rule.Actions
         private static MLDatasourceInfo ResolveMLVariation(ConditionalRenderingsRuleContext conditionalRenderingsRuleContext, string componentKey, string datasource)
         {
             Item datasourceItem = conditionalRenderingsRuleContext.Reference.Database.GetItem(datasource);
-            Item[] variations = datasourceItem.Children.ToArray();
+            Item[] variations = datasourceItem == null ? new Item[0] : datasourceItem.Children.ToArray();
             MLDatasourceInfo mlDatasourceInfo = new MLDatasourceInfo(datasourceItem);
 
             foreach (var originalItem in variations)
@@ -573,7 +575,7 @@ namespace Sitecore.ML.Extension.Rule.Actions
             }
             else if (loadStatus.Succeeded)
             {
-                loadStatus.NextReload = loadStatus.RecentSuccess.AddMinutes(_failedReloadIntervalInMinutes);
+                loadStatus.NextReload = DateTime.UtcNow.AddMinutes(_failedReloadIntervalInMinutes);
             }
             else
             {
@@ -1031,7 +1033,7 @@ namespace Sitecore.ML.Extension.Rule.Actions
             {
                 return "";
             }
-            return Encoding.UTF8.GetString(ip);
+            return new IPAddress(ip).ToString();
         }
 
         public static void TrackMLAction(MLEventContentToTrack tk, ConfigMgmt.Component component, ConfigMgmt.Component orgComponent, string placeholder)
