@@ -152,7 +152,7 @@ namespace Sitecore.ML.Extension.Tests
             Assert.Equal(testsRequests + 1, TestHost.Count("GET /api/getComponentTests"));
         }
 
-        private static JObject EndSession()
+        internal static JObject EndSession()
         {
             var host = TestHost.Host;
             int records = host.AIService.KinesisRecords.Count;

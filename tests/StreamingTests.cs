@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using Sitecore.Analytics;
 using Sitecore.ML.Extension.ConfigMgmt;
 using Sitecore.ML.Extension.Example;
@@ -36,9 +35,7 @@ namespace Sitecore.ML.Extension.Tests
         private static string StreamedPartitionKey(SitecoreHost host)
         {
             host.StartVisit(SitecoreHost.HomeId);
-            int records = host.AIService.KinesisRecords.Count;
-            host.RunPipeline("sessionEnd", new PipelineArgs());
-            return host.AIService.KinesisRecords.Count == records ? null : (string)host.AIService.KinesisRecords.Last()["PartitionKey"];
+            return (string)PipelineTests.EndSession()?["PartitionKey"];
         }
 
         [Fact]
