@@ -39,12 +39,10 @@ namespace Sitecore.ML.Extension.RestApi
 
                     if (response.IsSuccessStatusCode)
                     {
-                        var r = await response.Content.ReadAsStringAsync();
-                        TextReader tr = new StringReader(r);
-                        JsonSerializer contact = new JsonSerializer();
-                        var result = contact.Deserialize<TR>(new JsonTextReader(tr));
-
-                        return result;
+                        var json = await response.Content.ReadAsStringAsync();
+                        TextReader tr = new StringReader(json);
+                        JsonSerializer serializer = new JsonSerializer();
+                        return serializer.Deserialize<TR>(new JsonTextReader(tr));
                     }
 
                     exception = RestApiException.CreateRestApiException(response);
@@ -81,8 +79,7 @@ namespace Sitecore.ML.Extension.RestApi
 
                     if (response.IsSuccessStatusCode)
                     {
-                        string result = await response.Content.ReadAsStringAsync();
-                        return result;
+                        return await response.Content.ReadAsStringAsync();
                     }
 
                     exception = RestApiException.CreateRestApiException(response);

@@ -36,7 +36,7 @@ namespace Sitecore.ML.Extension.Tests
         {
             Thread.Sleep(300); // lets a component settings load that an earlier start left running end first
             MLConfigSetting._MLConfigSetting.Loaded = false;
-            MLConfigSetting._MLConfigSetting.SettinsMap = new Dictionary<string, string>();
+            MLConfigSetting._MLConfigSetting.SettingsMap = new Dictionary<string, string>();
             MLComponentSetting._MLComponentSetting.Loaded = false;
             File.Delete(SettingsFile);
             Settings.SetSetting("ML.Config.Token", configToken);

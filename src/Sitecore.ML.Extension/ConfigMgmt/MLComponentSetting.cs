@@ -117,14 +117,13 @@ namespace Sitecore.ML.Extension.ConfigMgmt
 
         private static async Task LoadMLComponentMappingInOneService(string baseUrl, string tenantId, string jwtToken, int timeout)
         {
-            //lazy endpoint apiGetComponentMapping
             string apiUrl = baseUrl.TrimEnd('/') + "/api/getComponentMapping";
             var customHeader = new List<KeyValuePair<string, string>>();
             customHeader.Add(new KeyValuePair<string, string>("TenantId", tenantId));
             customHeader.Add(new KeyValuePair<string, string>("Authorization", "Bearer " + jwtToken));
 
-            Reader lazyReader = new Reader();
-            List<MLComponentMappingData> mappingDataList = await lazyReader.ReadAsync<List<MLComponentMappingData>>(apiUrl, customHeader, timeout);
+            Reader reader = new Reader();
+            List<MLComponentMappingData> mappingDataList = await reader.ReadAsync<List<MLComponentMappingData>>(apiUrl, customHeader, timeout);
             Dictionary<string, Component> componentMap = new Dictionary<string, Component>();
             foreach (MLComponentMappingData mappingData in mappingDataList)
             {
@@ -137,14 +136,12 @@ namespace Sitecore.ML.Extension.ConfigMgmt
 
         private static async Task LoadMLComponentTestsInOneService(string baseUrl, string tenantId, string jwtToken, int timeout)
         {
-            //lazy endpoint mlGetComponentTests
-          
             string apiTestsUrl = baseUrl.TrimEnd('/') + "/api/getComponentTests";
             var customHeader = new List<KeyValuePair<string, string>>();
             customHeader.Add(new KeyValuePair<string, string>("TenantId", tenantId));
             customHeader.Add(new KeyValuePair<string, string>("Authorization", "Bearer " + jwtToken));
-            Reader lazyReader = new Reader();
-            MLComponentTestData testData = await lazyReader.ReadAsync<MLComponentTestData>(apiTestsUrl, customHeader, timeout);
+            Reader reader = new Reader();
+            MLComponentTestData testData = await reader.ReadAsync<MLComponentTestData>(apiTestsUrl, customHeader, timeout);
             Dictionary<int, ABTest> abTestMap = new Dictionary<int, ABTest>();
             foreach (ABTest test in testData.Tests)
             {
@@ -235,7 +232,6 @@ namespace Sitecore.ML.Extension.ConfigMgmt
 
         private static async Task LoadMLDefaultScoreInOneService(string baseUrl, string tenantId, string jwtToken, int timeout)
         {
-            //lazy endpoint apiGetDefaultScore
             string apiUrl = baseUrl.TrimEnd('/') + "/api/getDefaultScore";
             if (MLConfigSetting._MLConfigSetting.GetBoolSetting("MLConfigSetting.ForTestData"))
             {
@@ -245,8 +241,8 @@ namespace Sitecore.ML.Extension.ConfigMgmt
             customHeader.Add(new KeyValuePair<string, string>("TenantId", tenantId));
             customHeader.Add(new KeyValuePair<string, string>("Authorization", "Bearer " + jwtToken));
 
-            Reader lazyReader = new Reader();
-            ScoreResponse scoreResponse = await lazyReader.ReadAsync<ScoreResponse>(apiUrl, customHeader, timeout);
+            Reader reader = new Reader();
+            ScoreResponse scoreResponse = await reader.ReadAsync<ScoreResponse>(apiUrl, customHeader, timeout);
 
             Dictionary<string, string> componentMap = new Dictionary<string, string>();
             foreach (PageData pageData in scoreResponse.ComponentData)
@@ -366,10 +362,9 @@ namespace Sitecore.ML.Extension.ConfigMgmt
             }
             catch (Exception ex)
             {
-                long loadDurationMS = (long)(DateTime.UtcNow.Subtract(started).TotalMilliseconds);
                 string msg = "Unable to " + type + " from service - " + url + ": " + ex.ToString();
                 Log.Error(msg, "MLComponentSetting");
-                long lazyMlDurationMS = (long)(DateTime.UtcNow.Subtract(started).TotalMilliseconds);
+                long loadDurationMS = (long)(DateTime.UtcNow.Subtract(started).TotalMilliseconds);
 
                 var error = new TelemetryItem()
                 {
@@ -388,7 +383,7 @@ namespace Sitecore.ML.Extension.ConfigMgmt
                         new Telemetry.Metric()
                         {
                             Name = "ApiDurationMS",
-                            Value = lazyMlDurationMS.ToString(),
+                            Value = loadDurationMS.ToString(),
                             Type = "integer"
                         }
                     })

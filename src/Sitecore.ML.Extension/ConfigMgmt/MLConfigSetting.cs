@@ -94,26 +94,26 @@ namespace Sitecore.ML.Extension.ConfigMgmt
 		private MLConfigSetting()
 		{
 			Loaded = false;
-			SettinsMap = new Dictionary<string, string>();
+			SettingsMap = new Dictionary<string, string>();
 		}
 
 		public bool Loaded { get; set; }
 
 		public DateTime Expired { get; set; }
 
-		public Dictionary<string, string> SettinsMap { get; set; }
+		public Dictionary<string, string> SettingsMap { get; set; }
 
 		public void AddOrUpdateSetting(string name, string value)
 		{
-			lock (SettinsMap)
+			lock (SettingsMap)
 			{
 				try
 				{
-					SettinsMap.Add(name, value);
+					SettingsMap.Add(name, value);
 				}
 				catch (ArgumentException)
 				{
-					SettinsMap[name] = value;
+					SettingsMap[name] = value;
 				}
 			}
 		}
@@ -135,9 +135,9 @@ namespace Sitecore.ML.Extension.ConfigMgmt
 
 		public string GetSetting(string name)
 		{
-			lock (SettinsMap)
+			lock (SettingsMap)
 			{
-				SettinsMap.TryGetValue(name, out string val);
+				SettingsMap.TryGetValue(name, out string val);
 
 				return val;
 			}
@@ -216,14 +216,14 @@ namespace Sitecore.ML.Extension.ConfigMgmt
 
 				_MLConfigSetting.Expired = DateTime.UtcNow.AddMinutes(5);
 				_MLConfigSetting.Loaded = true;
-				var endUserId = _MLConfigSetting.GetSetting(KeyTenantId);
+				var tenantId = _MLConfigSetting.GetSetting(KeyTenantId);
 				var message = "Loaded config settings at startup";
 				var telemetryItem = new TelemetryItem
 				{
 					EventName = "LoadMLConfig",
 					EventProperty = new EventProperty
 					{
-						TenantId = endUserId,
+						TenantId = tenantId,
 						Timestamp = DateTime.UtcNow,
 						Host = System.Net.Dns.GetHostName(),
 						Severity = "Info",

@@ -239,11 +239,11 @@ namespace Sitecore.ML.Extension.ConfigMgmt
 			}
 
 			XmlNode settingsNode = doc.SelectSingleNode("/configuration/sitecore/settings");
-			lock (MLConfigSetting._MLConfigSetting.SettinsMap)
+			lock (MLConfigSetting._MLConfigSetting.SettingsMap)
 			{
-				foreach (var name in MLConfigSetting._MLConfigSetting.SettinsMap.Keys)
+				foreach (var name in MLConfigSetting._MLConfigSetting.SettingsMap.Keys)
 				{
-					var value = MLConfigSetting._MLConfigSetting.SettinsMap[name];
+					var value = MLConfigSetting._MLConfigSetting.SettingsMap[name];
 					XmlNode settingNode = settingsNode.SelectSingleNode("setting[@name='" + name + "']");
 					if (settingNode == null)
 					{

@@ -33,35 +33,35 @@ namespace Sitecore.ML.Extension.Event
         /// <returns>An interaction event</returns>
         protected override Sitecore.XConnect.Event CreateEvent(PageEventData pageEventData)
         {
-            MLComponentViewedEvent pageViewedEvent = new MLComponentViewedEvent(pageEventData.DateTime);                                               
+            MLComponentViewedEvent componentViewedEvent = new MLComponentViewedEvent(pageEventData.DateTime);                                               
 
             if (pageEventData.CustomValues == null || pageEventData.CustomValues.Count() == 0)
             {
-                return pageViewedEvent;
+                return componentViewedEvent;
             }
 
-            pageViewedEvent.ActionType = (MLActionType)pageEventData.CustomValues["ActionType"];
-            pageViewedEvent.CompId = (string)pageEventData.CustomValues["CompId"];
-            pageViewedEvent.RuleId = (string)pageEventData.CustomValues["RuleId"];
-            pageViewedEvent.CompItemId = (string)pageEventData.CustomValues["CompItemId"];
-            pageViewedEvent.CompItemPath = (string)pageEventData.CustomValues["CompItemPath"];
-            pageViewedEvent.PlaceHolder = (string)pageEventData.CustomValues["PlaceHolder"];
-            pageViewedEvent.DataSource = (string)pageEventData.CustomValues["DataSource"];
-            pageViewedEvent.DefaultDS = (string)pageEventData.CustomValues["DefaultDS"];
-            pageViewedEvent.MLApiCalled = (string)pageEventData.CustomValues["MLApiCalled"];
-            pageViewedEvent.MLTestId = (string)pageEventData.CustomValues["MLTestId"];
-            pageViewedEvent.MLCellNumber = (string)pageEventData.CustomValues["MLCellNumber"];
-            pageViewedEvent.MLModelId = (string)pageEventData.CustomValues["MLModelId"];
-            pageViewedEvent.MLModelVersion = (string)pageEventData.CustomValues["MLModelVersion"];
-            pageViewedEvent.DurationMS = (string)pageEventData.CustomValues["DurationMS"];
-            pageViewedEvent.MLPageId = (string)pageEventData.CustomValues["MLPageId"];
-            pageViewedEvent.MLCompId = (string)pageEventData.CustomValues["MLCompId"];
-            pageViewedEvent.MLRuleId = (string)pageEventData.CustomValues["MLRuleId"];
-            pageViewedEvent.Language = (string)pageEventData.CustomValues["Language"];
+            componentViewedEvent.ActionType = (MLActionType)pageEventData.CustomValues["ActionType"];
+            componentViewedEvent.CompId = (string)pageEventData.CustomValues["CompId"];
+            componentViewedEvent.RuleId = (string)pageEventData.CustomValues["RuleId"];
+            componentViewedEvent.CompItemId = (string)pageEventData.CustomValues["CompItemId"];
+            componentViewedEvent.CompItemPath = (string)pageEventData.CustomValues["CompItemPath"];
+            componentViewedEvent.PlaceHolder = (string)pageEventData.CustomValues["PlaceHolder"];
+            componentViewedEvent.DataSource = (string)pageEventData.CustomValues["DataSource"];
+            componentViewedEvent.DefaultDS = (string)pageEventData.CustomValues["DefaultDS"];
+            componentViewedEvent.MLApiCalled = (string)pageEventData.CustomValues["MLApiCalled"];
+            componentViewedEvent.MLTestId = (string)pageEventData.CustomValues["MLTestId"];
+            componentViewedEvent.MLCellNumber = (string)pageEventData.CustomValues["MLCellNumber"];
+            componentViewedEvent.MLModelId = (string)pageEventData.CustomValues["MLModelId"];
+            componentViewedEvent.MLModelVersion = (string)pageEventData.CustomValues["MLModelVersion"];
+            componentViewedEvent.DurationMS = (string)pageEventData.CustomValues["DurationMS"];
+            componentViewedEvent.MLPageId = (string)pageEventData.CustomValues["MLPageId"];
+            componentViewedEvent.MLCompId = (string)pageEventData.CustomValues["MLCompId"];
+            componentViewedEvent.MLRuleId = (string)pageEventData.CustomValues["MLRuleId"];
+            componentViewedEvent.Language = (string)pageEventData.CustomValues["Language"];
             object version = pageEventData.CustomValues["Version"];
-            pageViewedEvent.Version = (version == null) ? 0 : (int)version;
+            componentViewedEvent.Version = (version == null) ? 0 : (int)version;
 
-            return pageViewedEvent;
+            return componentViewedEvent;
         }
     }
 }

@@ -35,7 +35,7 @@ namespace Sitecore.ML.Extension.Event
 
                     foreach (var item in result)
                     {
-                        var logg = item.Entity.GetFacet<IpInfo>(IpInfo.DefaultFacetKey).BusinessName;
+                        var businessName = item.Entity.GetFacet<IpInfo>(IpInfo.DefaultFacetKey).BusinessName;
                     }
                 }
                 catch (XdbExecutionException ex)

@@ -68,30 +68,30 @@ namespace Sitecore.ML.Extension.Pipeline
                 return;
             }
 
-            bool goodTranscact = true;
+            bool goodTransaction = true;
 
             if (!XdbSettings.Enabled)
             {
                 _xdbNotEnabledCount++;
-                goodTranscact = false;
+                goodTransaction = false;
             }
 
             if (!XdbSettings.Tracking.Enabled)
             {
                 _xdbTrackingNotEnabledCount++;
-                goodTranscact = false;
+                goodTransaction = false;
             }
 
             if (Sitecore.Analytics.Tracker.Current == null)
             {
                 _xdbTrackerCurrentNullCount++;
-                goodTranscact = false;
+                goodTransaction = false;
             }
 
             if (Sitecore.Analytics.Tracker.Current != null && Sitecore.Analytics.Tracker.Current.Interaction == null)
             {
                 _xdbTrackerCurrentInteractionNullCount++;
-                goodTranscact = false;
+                goodTransaction = false;
             }
 
             if (Sitecore.Analytics.Tracker.Current != null && Sitecore.Analytics.Tracker.Current.Interaction != null && !string.IsNullOrEmpty(Sitecore.Analytics.Tracker.Current.Interaction.UserAgent))
@@ -100,14 +100,14 @@ namespace Sitecore.ML.Extension.Pipeline
                 if (Regex.Match(Sitecore.Analytics.Tracker.Current.Interaction.UserAgent, patternML, RegexOptions.IgnoreCase).Success)
                 {
                     _botCount++;
-                    if (goodTranscact)
+                    if (goodTransaction)
                     {
-                        goodTranscact = false;
+                        goodTransaction = false;
                     }
                 }
             }
 
-            if (!goodTranscact)
+            if (!goodTransaction)
             {
                 _badCount++;
                 if (_badCount % MLHelper._numberInteractionToAlert == 1)
@@ -147,7 +147,7 @@ namespace Sitecore.ML.Extension.Pipeline
 
 
             var interaction = Sitecore.Analytics.Tracker.Current.Interaction;
-            System.Collections.Generic.IEnumerable<Sitecore.Analytics.Tracking.IPageContext> pageEvents = interaction.GetPages();
+            System.Collections.Generic.IEnumerable<Sitecore.Analytics.Tracking.IPageContext> pages = interaction.GetPages();
             int remainingInteractionEV = interaction.Value;
 
             string startPageId = "";
@@ -156,19 +156,19 @@ namespace Sitecore.ML.Extension.Pipeline
             Score.Model.MLPage previousMLPage = null;
             int mlLinkFlag = 0;
 
-            foreach (var page in pageEvents)
+            foreach (var page in pages)
             {
                 bool isMLPage = false;
 
                 int remainingEV = remainingInteractionEV;
 
 
-                string replaceGuid = MLHelper.TrimBraceNToLower(page.Item.Id.ToString());
-                endPageId = replaceGuid;
+                string pageId = MLHelper.TrimBraceNToLower(page.Item.Id.ToString());
+                endPageId = pageId;
 
                 if (string.IsNullOrEmpty(startPageId))
                 {
-                    startPageId = replaceGuid;
+                    startPageId = pageId;
                 }
 
                 if (previousMLPage != null)
@@ -176,12 +176,12 @@ namespace Sitecore.ML.Extension.Pipeline
                     Dictionary<string, HashSet<string>> mlSessionLinksInItem = MLHelper.GetCurrentMLSession().LinksInItem;
                     foreach (var comp in previousMLPage.Components)
                     {
-                        if (comp.Iid == replaceGuid)
+                        if (comp.Iid == pageId)
                         {
                             comp.ClickCount += 1;
                             mlLinkFlag = 1;
                         }
-                        else if (mlSessionLinksInItem.ContainsKey(comp.Iid) && mlSessionLinksInItem[comp.Iid].Contains(replaceGuid))
+                        else if (mlSessionLinksInItem.ContainsKey(comp.Iid) && mlSessionLinksInItem[comp.Iid].Contains(pageId))
                         {
                             comp.ClickCount += 1;
                             mlLinkFlag = 1;
@@ -245,7 +245,7 @@ namespace Sitecore.ML.Extension.Pipeline
                             var mtid = (string)customValues["MLTestId"];
                             var cno = (string)customValues["MLCellNumber"];
                             String key = new Sitecore.ML.Extension.ConfigMgmt.Component(pid, cid, rid).Key();
-                            var Variations = MLHelper.GetCurrentMLSession().Variations[key];
+                            var variations = MLHelper.GetCurrentMLSession().Variations[key];
 
                             var ctws = "";
                             MLHelper.GetCurrentMLSession().CTW.TryGetValue(key, out ctws);
@@ -267,7 +267,7 @@ namespace Sitecore.ML.Extension.Pipeline
                                 TestId = mtid,
                                 CellNumber = cno,
                                 ClickCount = 0,
-                                Variations = Variations
+                                Variations = variations
                             };
 
                             evtComponents.Add(ec);
@@ -278,9 +278,9 @@ namespace Sitecore.ML.Extension.Pipeline
                 if (isMLPage)
                 {
                     mlLinkFlag = 0;
-                    if (mlPages.ContainsKey(replaceGuid))
+                    if (mlPages.ContainsKey(pageId))
                     {
-                        Score.Model.MLPage mlpage = mlPages[replaceGuid];
+                        Score.Model.MLPage mlpage = mlPages[pageId];
                         mlpage.TDirectEV = mlpage.TDirectEV + directEV;
                         mlpage.TDuration = mlpage.TDuration + duration;
                         mlpage.ViewCount = mlpage.ViewCount + 1;
@@ -289,25 +289,25 @@ namespace Sitecore.ML.Extension.Pipeline
                     }
                     else
                     {
-                        mlPageIds.Add(replaceGuid);
+                        mlPageIds.Add(pageId);
                         Score.Model.MLPage mlpage = new Score.Model.MLPage
                         {
-                            Pid = replaceGuid,
+                            Pid = pageId,
                             TDirectEV = directEV,
                             TDuration = duration,
                             ViewCount = 1,
                             TrEV = remainingEV,
                             Components = evtComponents
                         };
-                        mlPages[replaceGuid] = mlpage;
+                        mlPages[pageId] = mlpage;
 
                         previousMLPage = mlpage;
                     }
 
-                    var itm = Sitecore.Data.Database.GetDatabase("web").GetItem(new Sitecore.Data.ID(replaceGuid));
+                    var itm = Sitecore.Data.Database.GetDatabase("web").GetItem(new Sitecore.Data.ID(pageId));
                     if (itm != null)
                     {
-                        MLHelper.AddOrUpdateItemNames(replaceGuid, itm.Name);
+                        MLHelper.AddOrUpdateItemNames(pageId, itm.Name);
                     }
                 }
                 else
@@ -318,27 +318,27 @@ namespace Sitecore.ML.Extension.Pipeline
                         previousMLPage = null;
                     }
 
-                    if (webPages.ContainsKey(replaceGuid))
+                    if (webPages.ContainsKey(pageId))
                     {
-                        WebPage wp = webPages[replaceGuid];
+                        WebPage wp = webPages[pageId];
                         wp.TDirectEV = wp.TDirectEV + directEV;
                         wp.TDuration = wp.TDuration + duration;
                         wp.ViewCount = wp.ViewCount + 1;
                     }
                     else
                     {
-                        if (replaceGuid != "00000000-0000-0000-0000-000000000000")
+                        if (pageId != "00000000-0000-0000-0000-000000000000")
                         {
-                            webPageIds.Add(replaceGuid);
+                            webPageIds.Add(pageId);
                             WebPage wp = new WebPage
                             {
-                                Pid = replaceGuid,
+                                Pid = pageId,
                                 TDirectEV = directEV,
                                 TDuration = duration,
                                 ViewCount = 1,
                                 TrEV = remainingEV
                             };
-                            webPages[replaceGuid] = wp;
+                            webPages[pageId] = wp;
                         }
                     }
                 }
@@ -346,18 +346,15 @@ namespace Sitecore.ML.Extension.Pipeline
 
             }
 
-            Guid vid = Guid.Empty;
-            var klContactBrief = MLHelper.GetContactBrief();
+            var contactBrief = MLHelper.GetContactBrief();
 
-            vid = klContactBrief.XdbId;
+            string interactionId = MLHelper.TrimBraceNToLower(interaction.InteractionId.ToString());
 
-            string resultString = MLHelper.TrimBraceNToLower(interaction.InteractionId.ToString());
-
-            DateTime drStart = interaction.StartDateTime;
-            DateTime drEnd = interaction.EndDateTime;
-            if (drEnd <= drStart)
+            DateTime started = interaction.StartDateTime;
+            DateTime ended = interaction.EndDateTime;
+            if (ended <= started)
             {
-                drEnd = DateTime.UtcNow;
+                ended = DateTime.UtcNow;
             }
 
             var country = interaction.GeoData.Country;
@@ -369,10 +366,10 @@ namespace Sitecore.ML.Extension.Pipeline
 
             InteractionEvent ie = new InteractionEvent
             {
-                Id = resultString,
+                Id = interactionId,
                 TenantId = MLHelper._tenantId,
                 SiteName = interaction.SiteName == null ? "" : interaction.SiteName,
-                ContactId = MLHelper.TrimBraceNToLower(vid.ToString()),
+                ContactId = MLHelper.TrimBraceNToLower(contactBrief.XdbId.ToString()),
                 DeviceProfileId = MLHelper.TrimBraceNToLower(interaction.DeviceId.ToString()),
                 Country = country,
                 Region = interaction.GeoData.Region,
@@ -383,14 +380,14 @@ namespace Sitecore.ML.Extension.Pipeline
                 CampaignId = MLHelper.TrimBraceNToLower(interaction.CampaignId.ToString()),
                 Referrer = interaction.ReferringSite,
                 Device = MLHelper.TrimBraceNToLower(interaction.DeviceId.ToString()),
-                Started = drStart,
-                Ended = drEnd,
+                Started = started,
+                Ended = ended,
                 TEV = interaction.Value,
                 UserAgent = interaction.UserAgent,
                 StartPageId = startPageId,
                 EndPageId = endPageId,
                 ContactIdentifierId = MLHelper.TrimBraceNToLower(Sitecore.Analytics.Tracker.Current.Session.Contact.ContactId.ToString()),
-                KnownContact = klContactBrief.KnownContact, 
+                KnownContact = contactBrief.KnownContact, 
                 ContactFacetClassificationLevel = Sitecore.Analytics.Tracker.Current.Session.Contact.System.Classification.ToString()
             };
 
@@ -463,7 +460,7 @@ namespace Sitecore.ML.Extension.Pipeline
             }
 
 
-            DataStreamWriter.SendAsync(resultString, ie, resultString.Substring(0, 2)).GetAwaiter().GetResult();
+            DataStreamWriter.SendAsync(interactionId, ie, interactionId.Substring(0, 2)).GetAwaiter().GetResult();
 
         }
     }

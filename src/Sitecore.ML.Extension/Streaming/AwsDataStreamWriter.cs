@@ -26,8 +26,8 @@ namespace Sitecore.ML.Extension.Streaming
 			_streamName = awsStreamName;
 			try
 			{
-				RegionEndpoint bySystemName = RegionEndpoint.GetBySystemName(awsRegionEndpoint);
-				_kinesisClient = new AmazonKinesisClient(bySystemName);
+				RegionEndpoint regionEndpoint = RegionEndpoint.GetBySystemName(awsRegionEndpoint);
+				_kinesisClient = new AmazonKinesisClient(regionEndpoint);
 				_streamEnabled = true;
 			}
 			catch (Exception exception)
@@ -46,9 +46,9 @@ namespace Sitecore.ML.Extension.Streaming
 			}
 			try
 			{
-				string s = JsonConvert.SerializeObject(changes);
+				string json = JsonConvert.SerializeObject(changes);
 				PutRecordRequest request = new PutRecordRequest();
-				request.Data = new MemoryStream(Encoding.UTF8.GetBytes(s));
+				request.Data = new MemoryStream(Encoding.UTF8.GetBytes(json));
 				request.StreamName = _streamName;
 				request.PartitionKey = partitionKey;
 				await _kinesisClient.PutRecordAsync(request);

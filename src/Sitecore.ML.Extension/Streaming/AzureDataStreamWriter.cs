@@ -50,8 +50,8 @@ namespace Sitecore.ML.Extension.Streaming
 			try
 			{
 				eventHubClient = EventHubClient.CreateFromConnectionString(_connectionString);
-				string s = JsonConvert.SerializeObject(changes);
-				EventData eventData = new EventData(Encoding.UTF8.GetBytes(s));
+				string json = JsonConvert.SerializeObject(changes);
+				EventData eventData = new EventData(Encoding.UTF8.GetBytes(json));
 				eventData.Properties["TenantId"] = _tenantId;
 				eventData.Properties["Id"] = id;
 				eventData.Properties["AiLite"] = (MLHelper._aiLiteVersion ? 1 : 0);
@@ -60,8 +60,8 @@ namespace Sitecore.ML.Extension.Streaming
 			}
 			catch (Exception ex)
 			{
-				string text = "Error writing to Azure event hub: " + ex.ToString();
-				TelemetryItem ti = new TelemetryItem
+				string message = "Error writing to Azure event hub: " + ex.ToString();
+				TelemetryItem telemetryItem = new TelemetryItem
 				{
 					EventName = "Plugin",
 					EventProperty = new EventProperty
@@ -70,12 +70,12 @@ namespace Sitecore.ML.Extension.Streaming
 						Timestamp = DateTime.UtcNow,
 						Host = Dns.GetHostName(),
 						Severity = "Error",
-						Message = text,
+						Message = message,
 						UniqueCode = "SC_PLG_6601"
 					}
 				};
-				TelemetryQueue.Instance().QueueItem(ti);
-				Log.Error(text, ex, "AzureDataStreamWriter");
+				TelemetryQueue.Instance().QueueItem(telemetryItem);
+				Log.Error(message, ex, "AzureDataStreamWriter");
 			}
 			finally
 			{

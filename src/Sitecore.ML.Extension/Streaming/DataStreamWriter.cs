@@ -31,37 +31,36 @@ namespace Sitecore.ML.Extension.Streaming
 		public static void UpdateConfigSetting()
 		{
 			Log.Info("DataStreamWriter: UpdateConfigSetting", "DataStreamWriter");
-			string setting = MLConfigSetting._MLConfigSetting.GetSetting("MLConfigSetting.TenantId");
-			if (string.IsNullOrEmpty(setting))
+			string tenantId = MLConfigSetting._MLConfigSetting.GetSetting("MLConfigSetting.TenantId");
+			if (string.IsNullOrEmpty(tenantId))
 			{
 				_streamWriters = new List<IDataStreamWriter>();
 				_tenantId = "";
 				return;
 			}
-			string setting2 = MLConfigSetting._MLConfigSetting.GetSetting("MLConfigSetting.AWS.Stream.Name");
-			string setting3 = MLConfigSetting._MLConfigSetting.GetSetting("MLConfigSetting.AWS.Region.Endpoint");
-			string setting4 = MLConfigSetting._MLConfigSetting.GetSetting("MLConfigSetting.Azure.EventHub.Name");
-			string setting5 = MLConfigSetting._MLConfigSetting.GetSetting("MLConfigSetting.Azure.EventHub.ConnectionString");
-			if (!(setting != _tenantId || setting2 != _awsStreamName || setting3 != _awsRegionEndpoint || setting4 != _azureEventHubName || setting5 != _azureEventHubConnStr))
+			string awsStreamName = MLConfigSetting._MLConfigSetting.GetSetting("MLConfigSetting.AWS.Stream.Name");
+			string awsRegionEndpoint = MLConfigSetting._MLConfigSetting.GetSetting("MLConfigSetting.AWS.Region.Endpoint");
+			string azureEventHubName = MLConfigSetting._MLConfigSetting.GetSetting("MLConfigSetting.Azure.EventHub.Name");
+			string azureEventHubConnStr = MLConfigSetting._MLConfigSetting.GetSetting("MLConfigSetting.Azure.EventHub.ConnectionString");
+			if (!(tenantId != _tenantId || awsStreamName != _awsStreamName || awsRegionEndpoint != _awsRegionEndpoint || azureEventHubName != _azureEventHubName || azureEventHubConnStr != _azureEventHubConnStr))
 			{
 				return;
 			}
-			List<IDataStreamWriter> list = new List<IDataStreamWriter>();
-			if (!string.IsNullOrEmpty(setting2) && !string.IsNullOrEmpty(setting3))
+			List<IDataStreamWriter> streamWriters = new List<IDataStreamWriter>();
+			if (!string.IsNullOrEmpty(awsStreamName) && !string.IsNullOrEmpty(awsRegionEndpoint))
 			{
-				list.Add(new AwsDataStreamWriter(setting, setting2, setting3));
+				streamWriters.Add(new AwsDataStreamWriter(tenantId, awsStreamName, awsRegionEndpoint));
 			}
-			if (!string.IsNullOrEmpty(setting4) && !string.IsNullOrEmpty(setting5))
+			if (!string.IsNullOrEmpty(azureEventHubName) && !string.IsNullOrEmpty(azureEventHubConnStr))
 			{
-				AzureDataStreamWriter item = new AzureDataStreamWriter(setting, setting4, setting5);
-				list.Add(item);
+				streamWriters.Add(new AzureDataStreamWriter(tenantId, azureEventHubName, azureEventHubConnStr));
 			}
-			_tenantId = setting;
-			_awsStreamName = setting2;
-			_awsRegionEndpoint = setting3;
-			_azureEventHubName = setting4;
-			_azureEventHubConnStr = setting5;
-			_streamWriters = list;
+			_tenantId = tenantId;
+			_awsStreamName = awsStreamName;
+			_awsRegionEndpoint = awsRegionEndpoint;
+			_azureEventHubName = azureEventHubName;
+			_azureEventHubConnStr = azureEventHubConnStr;
+			_streamWriters = streamWriters;
 		}
 
 		public static async Task SendAsync(string id, object changes, string partitionSubKey)

@@ -49,14 +49,14 @@ namespace Sitecore.ML.Extension.Telemetry
 			_tenantId = MLConfigSetting._MLConfigSetting.GetSetting("MLConfigSetting.TenantId");
 			string loggingBaseUrl = MLConfigSetting._MLConfigSetting.GetSetting("MLConfigSetting.Logging.BaseUrl");
 			_loggingUrl = string.IsNullOrEmpty(loggingBaseUrl) ? "" : loggingBaseUrl + "/api/postlog";
-			string setting = MLConfigSetting._MLConfigSetting.GetSetting("MLConfigSetting.Logging.BaseUrl.Failover");
-			if (string.IsNullOrEmpty(setting))
+			string failoverLoggingBaseUrl = MLConfigSetting._MLConfigSetting.GetSetting("MLConfigSetting.Logging.BaseUrl.Failover");
+			if (string.IsNullOrEmpty(failoverLoggingBaseUrl))
 			{
 				_failoverLoggingUrl = "";
 			}
 			else
 			{
-				_failoverLoggingUrl = setting + "/api/postlog";
+				_failoverLoggingUrl = failoverLoggingBaseUrl + "/api/postlog";
 			}
 			_jwtToken = MLConfigSetting._MLConfigSetting.GetSetting("MLConfigSetting.Logging.Token");
 			_failoverJwtToken = MLConfigSetting._MLConfigSetting.GetSetting("MLConfigSetting.Logging.Token.Failover");
@@ -64,46 +64,46 @@ namespace Sitecore.ML.Extension.Telemetry
 			{
 				_failoverJwtToken = _jwtToken;
 			}
-			int intSetting = MLConfigSetting._MLConfigSetting.GetIntSetting("MLConfigSetting.Logging.API.TimeoutSec");
-			if (intSetting <= 0)
+			int requestTimeout = MLConfigSetting._MLConfigSetting.GetIntSetting("MLConfigSetting.Logging.API.TimeoutSec");
+			if (requestTimeout <= 0)
 			{
-				intSetting = MLConfigSetting._MLConfigSetting.GetIntSetting("MLConfigSetting.Service.API.TimeoutSec");
+				requestTimeout = MLConfigSetting._MLConfigSetting.GetIntSetting("MLConfigSetting.Service.API.TimeoutSec");
 			}
-			if (intSetting < 1 || intSetting > 60)
+			if (requestTimeout < 1 || requestTimeout > 60)
 			{
-				intSetting = 5;
+				requestTimeout = 5;
 			}
-			bool flag = intSetting != _requestTimeout;
-			_requestTimeout = intSetting;
+			bool resetHttpClient = requestTimeout != _requestTimeout;
+			_requestTimeout = requestTimeout;
 			if (_httpClient == null)
 			{
 				_httpClient = new HttpClient();
 				_httpClient.Timeout = TimeSpan.FromSeconds(_requestTimeout);
 			}
-			else if (flag)
+			else if (resetHttpClient)
 			{
 				_httpClient = new HttpClient
 				{
 					Timeout = TimeSpan.FromSeconds(_requestTimeout)
 				};
 			}
-			int intSetting2 = MLConfigSetting._MLConfigSetting.GetIntSetting("MLConfigSetting.Logging.Queue.BacklogSize");
-			if (intSetting2 < 1 || intSetting2 > 200)
+			int backLogSize = MLConfigSetting._MLConfigSetting.GetIntSetting("MLConfigSetting.Logging.Queue.BacklogSize");
+			if (backLogSize < 1 || backLogSize > 200)
 			{
 				_backLogSize = 10;
 			}
 			else
 			{
-				_backLogSize = intSetting2;
+				_backLogSize = backLogSize;
 			}
-			int intSetting3 = MLConfigSetting._MLConfigSetting.GetIntSetting("MLConfigSetting.Logging.Queue.FlushIntervalSec");
-			if (intSetting3 < 1 || intSetting3 > 300)
+			int flushIntervalInSec = MLConfigSetting._MLConfigSetting.GetIntSetting("MLConfigSetting.Logging.Queue.FlushIntervalSec");
+			if (flushIntervalInSec < 1 || flushIntervalInSec > 300)
 			{
 				_flushIntervalInSec = 60;
 			}
 			else
 			{
-				_flushIntervalInSec = intSetting3;
+				_flushIntervalInSec = flushIntervalInSec;
 			}
 		}
 
@@ -129,8 +129,7 @@ namespace Sitecore.ML.Extension.Telemetry
 
 		public async Task ProcessQueue()
 		{
-			ConcurrentQueue<TelemetryItem> obj;
-			TelemetryItem result;
+			TelemetryItem item;
 			lock (_lockObj)
 			{
 				DateTime utcNow = DateTime.UtcNow;
@@ -143,26 +142,24 @@ namespace Sitecore.ML.Extension.Telemetry
 				{
 					return;
 				}
-				obj = LiveQ;
 			}
 			List<TelemetryItem> items = new List<TelemetryItem>();
 			while (true)
 			{
-				if (!obj.TryDequeue(out result))
+				if (!LiveQ.TryDequeue(out item))
 				{
 					break;
 				}
-				items.Add(result);
+				items.Add(item);
 			}
-			obj = null;
 			try
 			{
-				List<KeyValuePair<string, string>> request = new List<KeyValuePair<string, string>>
+				List<KeyValuePair<string, string>> headers = new List<KeyValuePair<string, string>>
 				{
 					new KeyValuePair<string, string>("TenantId", _tenantId),
 					new KeyValuePair<string, string>("Authorization", "Bearer " + _jwtToken)
 				};
-				await new Poster().PostStreamAsync<bool>(_httpClient, _loggingUrl, items, request);
+				await new Poster().PostStreamAsync<bool>(_httpClient, _loggingUrl, items, headers);
 			}
 			catch (Exception ex)
 			{
@@ -171,12 +168,12 @@ namespace Sitecore.ML.Extension.Telemetry
 				{
 					try
 					{
-						List<KeyValuePair<string, string>> request2 = new List<KeyValuePair<string, string>>
+						List<KeyValuePair<string, string>> failoverHeaders = new List<KeyValuePair<string, string>>
 						{
 							new KeyValuePair<string, string>("TenantId", _tenantId),
 							new KeyValuePair<string, string>("Authorization", "Bearer " + _failoverJwtToken)
 						};
-						await new Poster().PostStreamAsync<bool>(_httpClient, _failoverLoggingUrl, items, request2);
+						await new Poster().PostStreamAsync<bool>(_httpClient, _failoverLoggingUrl, items, failoverHeaders);
 					}
 					catch (Exception ex2)
 					{

@@ -133,10 +133,10 @@ namespace Sitecore.ML.Extension.Rule.Actions
             HashSet<string> topPageIdSet = new HashSet<string>();
             if (!string.IsNullOrEmpty(topPageIds))
             {
-                string[] ItemIdList = topPageIds.Split(',');
-                foreach (string ItemId in ItemIdList)
+                string[] itemIdList = topPageIds.Split(',');
+                foreach (string itemId in itemIdList)
                 {
-                    topPageIdSet.Add(ItemId.Trim().ToLowerInvariant());
+                    topPageIdSet.Add(itemId.Trim().ToLowerInvariant());
                 }
             }
             _topPageIdSet = topPageIdSet;
@@ -146,26 +146,25 @@ namespace Sitecore.ML.Extension.Rule.Actions
         {
             Guid contactId = contact.ContactId;
             string cacheKey = "C" + contactId.ToString("N");
-            var cachedSetting = Constants.MLCache.GetValue(cacheKey);
-            if(cachedSetting != null)
+            var cachedContactId = Constants.MLCache.GetValue(cacheKey);
+            if(cachedContactId != null)
             {
-                return (Guid)cachedSetting;
+                return (Guid)cachedContactId;
             }
 
-            IXdbContextFactory objectFactory = (IXdbContextFactory)Factory.CreateObject("xconnect/factory", false);
-            if (objectFactory == null)
-                objectFactory = (IXdbContextFactory)new DefaultXdbContextFactory();
-            IXdbContextFactory xdbContextFactory = objectFactory;
+            IXdbContextFactory xdbContextFactory = (IXdbContextFactory)Factory.CreateObject("xconnect/factory", false);
+            if (xdbContextFactory == null)
+                xdbContextFactory = new DefaultXdbContextFactory();
 
             var xdbContext = xdbContextFactory.Create();
             var identifier = new IdentifiedContactReference("xDB.Tracker", contactId.ToString("N"));
 
-            var contact1 = SynchronousExtensions.SuspendContextLock<Contact>(() => xdbContext.GetContactAsync(identifier, new ContactExpandOptions()));
+            var xdbContact = SynchronousExtensions.SuspendContextLock<Contact>(() => xdbContext.GetContactAsync(identifier, new ContactExpandOptions()));
             xdbContext.Dispose();
 
-            if (contact1 != null && contact1.Id.HasValue)
+            if (xdbContact != null && xdbContact.Id.HasValue)
             {
-                contactId = contact1.Id.Value;
+                contactId = xdbContact.Id.Value;
                 Constants.MLCache.Add(cacheKey, contactId, new TimeSpan(1, 0, 0));
             }
             else
@@ -236,8 +235,8 @@ namespace Sitecore.ML.Extension.Rule.Actions
                 brief.MLFacet = mlInformation;
                 brief.InteractionsCache = interactionsCache;
                 brief.KnownContact = known;
-                var MLSession = GetCurrentMLSession();
-                MLSession.ContactBrief = brief;
+                var mlSession = GetCurrentMLSession();
+                mlSession.ContactBrief = brief;
                 return brief;
             }
         }
@@ -301,10 +300,10 @@ namespace Sitecore.ML.Extension.Rule.Actions
 
         private static ConfigMgmt.Component GetComponentByActionUniqueId(ConditionalRenderingsRuleContext conditionalRenderingsRuleContext, string actionUniqueId, string datasource)
         {
-            var currentPage = TrimBraceNToLower(Tracker.Current.CurrentPage.Item.Id.ToString());
-            var placeholderKey = TrimBraceNToLower(conditionalRenderingsRuleContext.Reference.UniqueId);
+            var pageId = TrimBraceNToLower(Tracker.Current.CurrentPage.Item.Id.ToString());
+            var componentId = TrimBraceNToLower(conditionalRenderingsRuleContext.Reference.UniqueId);
             var ruleId = FindRuleIdInRuleContextByActionUid(conditionalRenderingsRuleContext, actionUniqueId);
-            return new ConfigMgmt.Component(currentPage, placeholderKey, ruleId, datasource);
+            return new ConfigMgmt.Component(pageId, componentId, ruleId, datasource);
         }
 
         public static string ApplyRule(ConditionalRenderingsRuleContext conditionalRenderingsRuleContext, string datasource, string actionUniqueId)
@@ -652,30 +651,30 @@ namespace Sitecore.ML.Extension.Rule.Actions
                     else
                     {
                         //Handle regular form
-                        foreach (ComponentData component in pageData.Components)
+                        foreach (ComponentData componentData in pageData.Components)
                         {
-                            string component1 = component.ComponentId;
-                            string datasource1 = component.Datasource;
+                            string component = componentData.ComponentId;
+                            string datasource = componentData.Datasource;
                             ctw = pageData.Ctw;
-                            string rule = component.RuleId;
-                            var items = component.Items;
-                            if (string.IsNullOrEmpty(datasource1) && items.Any())
+                            string rule = componentData.RuleId;
+                            var items = componentData.Items;
+                            if (string.IsNullOrEmpty(datasource) && items.Any())
                             {
-                                datasource1 = items[0];
+                                datasource = items[0];
                                 items.RemoveAt(0);
                             }
                             if (string.IsNullOrEmpty(rule))
                             {
                                 rule = "11111111-1111-1111-1111-111111111111";
                             }
-                            ConfigMgmt.Component c = new ConfigMgmt.Component(page, component1, rule);
+                            ConfigMgmt.Component c = new ConfigMgmt.Component(page, component, rule);
 
                             ABTest reloadTest = MLComponentSetting.GetComponentTest(c.Key());
                             if (testCell.TestId == reloadTest.TestId)
                             {
-                                ItemScore itemScore = new ItemScore(datasource1, modelId, modelVersion);
+                                ItemScore itemScore = new ItemScore(datasource, modelId, modelVersion);
                                 AddOrUpdateCurrentScore(c.Key(), itemScore, ctw);
-                                if (page == componentItem.PageId && component1 == componentItem.ComponentId && rule == componentItem.RuleId)
+                                if (page == componentItem.PageId && component == componentItem.ComponentId && rule == componentItem.RuleId)
                                 {
                                     candidateScore = itemScore;
                                 }
@@ -1036,7 +1035,7 @@ namespace Sitecore.ML.Extension.Rule.Actions
             return new IPAddress(ip).ToString();
         }
 
-        public static void TrackMLAction(MLEventContentToTrack tk, ConfigMgmt.Component component, ConfigMgmt.Component orgComponent, string placeholder)
+        public static void TrackMLAction(MLEventContentToTrack contentToTrack, ConfigMgmt.Component component, ConfigMgmt.Component orgComponent, string placeholder)
         {
             if (Tracker.Current != null && Tracker.Current.IsActive && Tracker.Current.CurrentPage != null)
             {
@@ -1044,32 +1043,32 @@ namespace Sitecore.ML.Extension.Rule.Actions
                 if (pageEventDefinition != null)
                 {
                     DateTime now = DateTimeOffset.UtcNow.UtcDateTime;
-                    TimeSpan elapsedTime = now.Subtract(tk.StartedUtc);
+                    TimeSpan elapsedTime = now.Subtract(contentToTrack.StartedUtc);
                     long renderingDurationMs = (long)elapsedTime.TotalMilliseconds;
                     PageEventData data = new PageEventData(pageEventDefinition.Alias, pageEventDefinition.Id);
-                    data.CustomValues.Add("ActionType", tk.ActionType);
+                    data.CustomValues.Add("ActionType", contentToTrack.ActionType);
                     data.CustomValues.Add("CompId", TrimBraceNToLower(orgComponent.ComponentId));
                     data.CustomValues.Add("RuleId", TrimBraceNToLower(orgComponent.RuleId));
-                    data.CustomValues.Add("CompItemId", TrimBraceNToLower(tk.ItemId));
-                    data.CustomValues.Add("CompItemPath", tk.ItemPath);
+                    data.CustomValues.Add("CompItemId", TrimBraceNToLower(contentToTrack.ItemId));
+                    data.CustomValues.Add("CompItemPath", contentToTrack.ItemPath);
                     data.CustomValues.Add("PlaceHolder", placeholder);
-                    data.CustomValues.Add("DataSource", TrimBraceNToLower(tk.OrgDatasource));
+                    data.CustomValues.Add("DataSource", TrimBraceNToLower(contentToTrack.OrgDatasource));
                     data.CustomValues.Add("DefaultDS", TrimBraceNToLower(component.Datasource));
-                    data.CustomValues.Add("MLApiCalled", tk.ApiCalled ? "1" : "0");
-                    data.CustomValues.Add("MLTestId", tk.MLTestId);
-                    data.CustomValues.Add("MLCellNumber", tk.MLCellNumber);
-                    data.CustomValues.Add("MLModelId", tk.MLModelId);
-                    data.CustomValues.Add("MLModelVersion", tk.MLModelVersion);
+                    data.CustomValues.Add("MLApiCalled", contentToTrack.ApiCalled ? "1" : "0");
+                    data.CustomValues.Add("MLTestId", contentToTrack.MLTestId);
+                    data.CustomValues.Add("MLCellNumber", contentToTrack.MLCellNumber);
+                    data.CustomValues.Add("MLModelId", contentToTrack.MLModelId);
+                    data.CustomValues.Add("MLModelVersion", contentToTrack.MLModelVersion);
                     data.CustomValues.Add("DurationMS", renderingDurationMs.ToString());
                     data.CustomValues.Add("MLPageId", TrimBraceNToLower(component.PageId));
                     data.CustomValues.Add("MLCompId", TrimBraceNToLower(component.ComponentId));
                     data.CustomValues.Add("MLRuleId", TrimBraceNToLower(component.RuleId));
-                    data.CustomValues.Add("Language", tk.Language);
-                    data.CustomValues.Add("Version", tk.Version);
+                    data.CustomValues.Add("Language", contentToTrack.Language);
+                    data.CustomValues.Add("Version", contentToTrack.Version);
                     Tracker.Current.CurrentPage.Register(data);
 
                     //Track telemetry event
-                    if (tk.ActionType == MLActionType.Scored && tk.ApiCalled)
+                    if (contentToTrack.ActionType == MLActionType.Scored && contentToTrack.ApiCalled)
                     {
                         ContactBrief contactDetails = MLHelper.GetContactBrief();
 
@@ -1084,7 +1083,7 @@ namespace Sitecore.ML.Extension.Rule.Actions
                                 ContactId = contactDetails.XdbId.ToString().ToLowerInvariant(),
                                 Severity = "Info",
                                 UniqueCode = "SC_PLG_0007",
-                                CellNumber = tk.MLCellNumber
+                                CellNumber = contentToTrack.MLCellNumber
                             },
                             Metrics = new List<Metric>()
                             {
@@ -1097,7 +1096,7 @@ namespace Sitecore.ML.Extension.Rule.Actions
                                 new Metric()
                                 {
                                     Name = "ApiDurationMS",
-                                    Value = tk.ApiDurationMS.ToString(),
+                                    Value = contentToTrack.ApiDurationMS.ToString(),
                                     Type = "integer"
                                 }
                             }
@@ -1214,10 +1213,10 @@ namespace Sitecore.ML.Extension.Rule.Actions
         }
         public static ItemScore GetCurrentScore(string componentKey)
         {
-            Dictionary<string, ItemScore> testCellMap = GetCurrentMLSession().Score;
-            if (testCellMap.ContainsKey(componentKey))
+            Dictionary<string, ItemScore> map = GetCurrentMLSession().Score;
+            if (map.ContainsKey(componentKey))
             {
-                return testCellMap[componentKey];
+                return map[componentKey];
             }
             return null;
         }
