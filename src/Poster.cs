@@ -120,8 +120,7 @@ namespace Sitecore.ML.Extension.RestApi
 
                     if (response.IsSuccessStatusCode)
                     {
-                        var result = typeof(TR) == typeof(bool) ? default(TR) : new JsonSerializer().Deserialize<TR>(new JsonTextReader(new StringReader(await response.Content.ReadAsStringAsync())));
-                        return result;
+                        return typeof(TR) == typeof(bool) ? default(TR) : new JsonSerializer().Deserialize<TR>(new JsonTextReader(new StringReader(await response.Content.ReadAsStringAsync())));
                     }
 
                     exception = RestApiException.CreateRestApiException(response);
@@ -172,8 +171,7 @@ namespace Sitecore.ML.Extension.RestApi
 
                     if (response.IsSuccessStatusCode)
                     {
-                        var result = typeof(TR) == typeof(bool) ? default(TR) : new JsonSerializer().Deserialize<TR>(new JsonTextReader(new StringReader(await response.Content.ReadAsStringAsync())));
-                        return result;
+                        return typeof(TR) == typeof(bool) ? default(TR) : new JsonSerializer().Deserialize<TR>(new JsonTextReader(new StringReader(await response.Content.ReadAsStringAsync())));
                     }
 
                     exception = RestApiException.CreateRestApiException(response);

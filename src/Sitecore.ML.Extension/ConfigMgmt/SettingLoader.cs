@@ -14,9 +14,9 @@ namespace Sitecore.ML.Extension.ConfigMgmt
 	{
 		private static Action OnConfigChange { get; set; }
 
-		public static void SubscribeConfigChange(Action ConfigUpdater)
+		public static void SubscribeConfigChange(Action configUpdater)
 		{
-			OnConfigChange = (Action)Delegate.Combine(OnConfigChange, ConfigUpdater);
+			OnConfigChange += configUpdater;
 		}
 
 		public static void LoadSetting(string configFile, bool onDemand = false)
@@ -27,7 +27,7 @@ namespace Sitecore.ML.Extension.ConfigMgmt
 				return;
 			}
 
-			var task = Task.Run(async () =>
+			Task.Run(async () =>
 			{
 				await LoadSettingFromService(configFile).ConfigureAwait(continueOnCapturedContext: false);
 			});
@@ -93,7 +93,7 @@ namespace Sitecore.ML.Extension.ConfigMgmt
 				jwtTokenFailover = jwtToken;
 			}
 
-			bool succeededFailover = await LoadOneTypeSettingFromOneService(configFile, baseUrlFailover, tenantId, jwtTokenFailover, timeout);
+			await LoadOneTypeSettingFromOneService(configFile, baseUrlFailover, tenantId, jwtTokenFailover, timeout);
 		}
 
 		private static async Task<bool> LoadOneTypeSettingFromOneService(string configFile, string url, string tenantId, string jwtToken, int timeout)

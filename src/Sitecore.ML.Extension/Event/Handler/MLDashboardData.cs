@@ -36,8 +36,7 @@ namespace Sitecore.ML.Extension.Event.Handler
         {
             if (!Context.User.IsAuthenticated)
             {
-                string outputPage1 = "[{\"message\":{\"type\":\"error\",\"text\":\"User authentication failed. Please login.\"}}]";
-                context.Response.Write(outputPage1);
+                context.Response.Write("[{\"message\":{\"type\":\"error\",\"text\":\"User authentication failed. Please login.\"}}]");
                 return;
             }
 
@@ -47,8 +46,7 @@ namespace Sitecore.ML.Extension.Event.Handler
             {
                 if (key == null)
                 {
-                    string outputPageWithoutKey = "[{\"message\":{\"type\":\"error\",\"text\":\"Unable to display a chart due to invalid request parameter\"}}]";
-                    context.Response.Write(outputPageWithoutKey);
+                    context.Response.Write("[{\"message\":{\"type\":\"error\",\"text\":\"Unable to display a chart due to invalid request parameter\"}}]");
                     return;
                 }
                 string keyStr = (string) key;
@@ -65,8 +63,7 @@ namespace Sitecore.ML.Extension.Event.Handler
             string qType = context.Request.QueryString["type"];
             if (String.IsNullOrEmpty(qType) || !TypeList.Contains(qType))
             {
-                string outputPage2 = "[{\"message\":{\"type\":\"error\",\"text\":\"Unable to display a chart due to invalid request parameter type - " + HttpUtility.JavaScriptStringEncode(qType) + "\"}}]";
-                context.Response.Write(outputPage2);
+                context.Response.Write("[{\"message\":{\"type\":\"error\",\"text\":\"Unable to display a chart due to invalid request parameter type - " + HttpUtility.JavaScriptStringEncode(qType) + "\"}}]");
                 return;
             }
             string qComponentid = context.Request.QueryString["componentid"];
@@ -75,36 +72,32 @@ namespace Sitecore.ML.Extension.Event.Handler
                 long outComponentid;
                 if (!Int64.TryParse(qComponentid, out outComponentid))
                 {
-                    string outputPage3 = "[{\"message\":{\"type\":\"error\",\"text\":\"Unable to display a chart due to invalid request parameter componentid - " + HttpUtility.JavaScriptStringEncode(qComponentid) + "\"}}]";
-                    context.Response.Write(outputPage3);
+                    context.Response.Write("[{\"message\":{\"type\":\"error\",\"text\":\"Unable to display a chart due to invalid request parameter componentid - " + HttpUtility.JavaScriptStringEncode(qComponentid) + "\"}}]");
                     return;
                 }
             }
             string qStart = context.Request.QueryString["start"];
             if (!String.IsNullOrEmpty(qStart) && qStart.Length > 24)
             {
-                string outputPage4 = "[{\"message\":{\"type\":\"error\",\"text\":\"Unable to display a chart due to invalid request parameter startDate - " + HttpUtility.JavaScriptStringEncode(qStart) + "\"}}]";
-                context.Response.Write(outputPage4);
+                context.Response.Write("[{\"message\":{\"type\":\"error\",\"text\":\"Unable to display a chart due to invalid request parameter startDate - " + HttpUtility.JavaScriptStringEncode(qStart) + "\"}}]");
                 return;
             }
             if (!String.IsNullOrEmpty(qStart)) {
                 qStart = qStart.Substring(0, Math.Min(10, qStart.Length));
                 try
                 {
-                    DateTime startDT = DateTime.Parse(qStart);
+                    DateTime.Parse(qStart);
                 }
                 catch (Exception)
                 {
-                    string outputPage4 = "[{\"message\":{\"type\":\"error\",\"text\":\"Unable to display a chart due to invalid request parameter startDate\"}}]";
-                    context.Response.Write(outputPage4);
+                    context.Response.Write("[{\"message\":{\"type\":\"error\",\"text\":\"Unable to display a chart due to invalid request parameter startDate\"}}]");
                     return;
                 }
             }
             string qEnd = context.Request.QueryString["end"];
             if (!String.IsNullOrEmpty(qEnd) && qEnd.Length > 24)
             {
-                string outputPage5 = "[{\"message\":{\"type\":\"error\",\"text\":\"Unable to display a chart due to invalid request parameter endDate - " + HttpUtility.JavaScriptStringEncode(qEnd) + "\"}}]";
-                context.Response.Write(outputPage5);
+                context.Response.Write("[{\"message\":{\"type\":\"error\",\"text\":\"Unable to display a chart due to invalid request parameter endDate - " + HttpUtility.JavaScriptStringEncode(qEnd) + "\"}}]");
                 return;
             }
             if (!String.IsNullOrEmpty(qEnd))
@@ -112,12 +105,11 @@ namespace Sitecore.ML.Extension.Event.Handler
                 qEnd = qEnd.Substring(0, Math.Min(10, qEnd.Length));
                 try
                 {
-                    DateTime endDT = DateTime.Parse(qEnd);
+                    DateTime.Parse(qEnd);
                 }
                 catch (Exception)
                 {
-                    string outputPage5 = "[{\"message\":{\"type\":\"error\",\"text\":\"Unable to display a chart due to invalid request parameter endDate\"}}]";
-                    context.Response.Write(outputPage5);
+                    context.Response.Write("[{\"message\":{\"type\":\"error\",\"text\":\"Unable to display a chart due to invalid request parameter endDate\"}}]");
                     return;
                 }
             }
@@ -127,16 +119,14 @@ namespace Sitecore.ML.Extension.Event.Handler
                 Guid outputGuid;
                 if (!Guid.TryParse(qDataSourceId, out outputGuid))
                 {
-                    string outputPage3 = "[{\"message\":{\"type\":\"error\",\"text\":\"Unable to display a chart due to invalid request parameter datasourceid - " + HttpUtility.JavaScriptStringEncode(qDataSourceId) + "\"}}]";
-                    context.Response.Write(outputPage3);
+                    context.Response.Write("[{\"message\":{\"type\":\"error\",\"text\":\"Unable to display a chart due to invalid request parameter datasourceid - " + HttpUtility.JavaScriptStringEncode(qDataSourceId) + "\"}}]");
                     return;
                 }
             }
             
             if (!String.IsNullOrEmpty(wrongParam))
             {
-                string outputPage5 = "[{\"message\":{\"type\":\"error\",\"text\":\"Unable to display a chart due to unknown request parameter: " + HttpUtility.JavaScriptStringEncode(wrongParam) + "\"}}]";
-                context.Response.Write(outputPage5);
+                context.Response.Write("[{\"message\":{\"type\":\"error\",\"text\":\"Unable to display a chart due to unknown request parameter: " + HttpUtility.JavaScriptStringEncode(wrongParam) + "\"}}]");
                 return;
             }
 
@@ -147,8 +137,7 @@ namespace Sitecore.ML.Extension.Event.Handler
             }
             catch (ServiceNotFoundException)
             {
-                string outputPage3 = "[{\"message\":{\"type\":\"error\",\"text\":\"Unable to display a chart due to unavailable remote AI server\"}}]";
-                context.Response.Write(outputPage3);
+                context.Response.Write("[{\"message\":{\"type\":\"error\",\"text\":\"Unable to display a chart due to unavailable remote AI server\"}}]");
             }
             catch (DataNotFoundException)
             {
@@ -156,8 +145,7 @@ namespace Sitecore.ML.Extension.Event.Handler
             }
             catch (Exception ex)
             {
-                string outputPage = "[{\"message\":{\"type\":\"error\",\"text\":\"Unable to display a chart due to server error: " + ex.ToString() + "\"}}]";
-                context.Response.Write(outputPage);
+                context.Response.Write("[{\"message\":{\"type\":\"error\",\"text\":\"Unable to display a chart due to server error: " + ex.ToString() + "\"}}]");
             }
         }
     }

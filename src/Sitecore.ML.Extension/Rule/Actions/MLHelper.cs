@@ -715,8 +715,7 @@ namespace Sitecore.ML.Extension.Rule.Actions
                     if (!IsLoadSucceeded(testCell.TestId))
                     {
                         //fallback to config file default score in case API fails
-                        candidate = GetDefaultScore(componentKey);
-                        return candidate;
+                        return GetDefaultScore(componentKey);
                     }
                     //No score found but no fallback since API has been succeeded
                 }
@@ -734,8 +733,7 @@ namespace Sitecore.ML.Extension.Rule.Actions
                     if (!IsLoadSucceeded(testCell.TestId))
                     {
                         //fallback to config file default score in case API fails
-                        candidate = GetDefaultScore(componentKey);
-                        return candidate;
+                        return GetDefaultScore(componentKey);
                     }
                     //No score found but no fallback since API has been succeeded
                 }
@@ -750,8 +748,7 @@ namespace Sitecore.ML.Extension.Rule.Actions
             {
                 return null;
             }
-            ItemScore itemScore = new ItemScore(defaultItemId, "Default", "Default");
-            return itemScore;
+            return new ItemScore(defaultItemId, "Default", "Default");
         }
 
         public static ItemScore GetScoredItem(ConditionalRenderingsRuleContext ruleContext, ConfigMgmt.Component component, MLDatasourceInfo mlDatasourceInfo, TestCell testCell)
@@ -1179,7 +1176,7 @@ namespace Sitecore.ML.Extension.Rule.Actions
             {
                 string serviceUrl = MLConfigSetting._MLConfigSetting.GetSetting("MLConfigSetting.Service.BaseUrl") + "/api/updateComponentVariation";
                 List<KeyValuePair<string, string>> reqHeader = MakeRequestHeader(_jwtToken);
-                var retVal = await new ScoreReader().PostStreamAsync<SimpleResponse>(_scoreClient, serviceUrl, changes, reqHeader);
+                await new ScoreReader().PostStreamAsync<SimpleResponse>(_scoreClient, serviceUrl, changes, reqHeader);
             }
             catch(Exception e)
             {
@@ -1313,16 +1310,12 @@ namespace Sitecore.ML.Extension.Rule.Actions
         public static string ReadDashboardData(string type, string componentId
             , string startDate, string endDate, string datasourceid)
         {
-            string dataResp;
-
             var dataReq = new { Type = type, ComponentId = componentId, 
                 StartDate = startDate, EndDate = endDate, DataSourceId = datasourceid , AiLite = _aiLiteVersion};
-            string serviceRestAPI = MLConfigSetting._MLConfigSetting.GetSetting("MLConfigSetting.Service.BaseUrl") + "/api/getDashboardData";
             try
             {
                 List<KeyValuePair<string, string>> reqHeader = MakeRequestHeader(_jwtToken);
-                dataResp = new ScoreReader().PostStreamAsync(_scoreClient, _dashboardUrl, dataReq, reqHeader).GetAwaiter().GetResult();
-                return dataResp;
+                return new ScoreReader().PostStreamAsync(_scoreClient, _dashboardUrl, dataReq, reqHeader).GetAwaiter().GetResult();
             }
             catch (DataNotFoundException)
             {
@@ -1399,8 +1392,7 @@ namespace Sitecore.ML.Extension.Rule.Actions
             try
             {
                 List<KeyValuePair<string, string>> reqHeader = MakeRequestHeader(_failoverJwtToken);
-                dataResp = new ScoreReader().PostStreamAsync(_scoreClient, _failoverDashboardUrl, dataReq, reqHeader).GetAwaiter().GetResult();
-                return dataResp;
+                return new ScoreReader().PostStreamAsync(_scoreClient, _failoverDashboardUrl, dataReq, reqHeader).GetAwaiter().GetResult();
             }
             catch (DataNotFoundException)
             {
