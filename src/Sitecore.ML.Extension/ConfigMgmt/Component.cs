@@ -30,7 +30,7 @@ namespace Sitecore.ML.Extension.ConfigMgmt
 		{
 			PageId = pageId;
 			ComponentId = componentId;
-			RuleId = "11111111-1111-1111-1111-111111111111";
+			RuleId = Constants.ComponentLevelDefaultRuleId;
 		}
 
 		public string Key()

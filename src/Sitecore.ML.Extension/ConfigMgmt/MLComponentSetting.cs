@@ -41,7 +41,7 @@ namespace Sitecore.ML.Extension.ConfigMgmt
                 return;
             }
 
-            int loadIntervalMin = MLConfigSetting._MLConfigSetting.GetIntSetting("MLConfigSetting.ComponentSetting.LoadIntervalMin");
+            int loadIntervalMin = MLConfigSetting._MLConfigSetting.GetIntSetting(MLConfigSetting.KeyComponentSettingLoadIntervalInMinutes);
             if (loadIntervalMin < 1 || loadIntervalMin > 1440)
             {
                 loadIntervalMin = 5;
@@ -182,7 +182,7 @@ namespace Sitecore.ML.Extension.ConfigMgmt
                         string msg = "Unable to parse cell distribution " + cellDistribution + ": " + ex.ToString();
                         Log.Error(msg, "MLComponentSetting");
                         // track error
-                        string tenantId = MLConfigSetting._MLConfigSetting.GetSetting("MLConfigSetting.TenantId");
+                        string tenantId = MLConfigSetting._MLConfigSetting.GetSetting(MLConfigSetting.KeyTenantId);
                         var telemetry = new TelemetryItem()
                         {
                             EventName = "LoadMLComponentTest",
@@ -233,7 +233,7 @@ namespace Sitecore.ML.Extension.ConfigMgmt
         private static async Task LoadMLDefaultScoreInOneService(string baseUrl, string tenantId, string jwtToken, int timeout)
         {
             string apiUrl = baseUrl.TrimEnd('/') + "/api/getDefaultScore";
-            if (MLConfigSetting._MLConfigSetting.GetBoolSetting("MLConfigSetting.ForTestData"))
+            if (MLConfigSetting._MLConfigSetting.GetBoolSetting(MLConfigSetting.KeyForTestData))
             {
                 apiUrl = apiUrl + "?ForTestData=1";
             }
@@ -256,7 +256,7 @@ namespace Sitecore.ML.Extension.ConfigMgmt
                     // if no ruleId, use the default value for unpersonalized ruleId
                     if (String.IsNullOrEmpty(ruleId))
                     {
-                        ruleId = "11111111-1111-1111-1111-111111111111";
+                        ruleId = Constants.ComponentLevelDefaultRuleId;
                     }
                     List<string> items = pageData.Items;
                     if (String.IsNullOrEmpty(dataSourceId) && items.Count > 0)
@@ -275,21 +275,21 @@ namespace Sitecore.ML.Extension.ConfigMgmt
         public static async Task LoadSettingsFromService()
         {
             //First load ml component test info
-            await LoadSettingFromService("LoadMLComponentTest");
+            await LoadSettingFromService(Constants.LoadMLComponentTest);
             //set up MLDefaultScore and MLComponentMapping if test info is not empty
             if (_MLComponentSetting.MLComponentToTestMap.Count > 0)
             {
-                await LoadSettingFromService("LoadMLDefaultScore");
-                await LoadSettingFromService("LoadMLComponentMapping");
+                await LoadSettingFromService(Constants.LoadMLDefaultScore);
+                await LoadSettingFromService(Constants.LoadMLComponentMapping);
             }
 
         }
 
         public static async Task LoadSettingFromService(string type)
         {
-            string tenantId = MLConfigSetting._MLConfigSetting.GetSetting("MLConfigSetting.TenantId");
-            string baseUrl = MLConfigSetting._MLConfigSetting.GetSetting("MLConfigSetting.Service.BaseUrl");
-            string jwtToken = MLConfigSetting._MLConfigSetting.GetSetting("MLConfigSetting.Service.Token");
+            string tenantId = MLConfigSetting._MLConfigSetting.GetSetting(MLConfigSetting.KeyTenantId);
+            string baseUrl = MLConfigSetting._MLConfigSetting.GetSetting(MLConfigSetting.KeyServiceBaseUrl);
+            string jwtToken = MLConfigSetting._MLConfigSetting.GetSetting(MLConfigSetting.KeyServiceToken);
             int timeout = SettingLoader.GetTimeoutSec();
 
             bool loaded = await LoadOneTypeSettingFromOneService(type, baseUrl, tenantId, jwtToken, timeout);
@@ -298,12 +298,12 @@ namespace Sitecore.ML.Extension.ConfigMgmt
             {
                 return;
             }
-            string failoverBaseUrl = MLConfigSetting._MLConfigSetting.GetSetting("MLConfigSetting.Service.BaseUrl.Failover");
+            string failoverBaseUrl = MLConfigSetting._MLConfigSetting.GetSetting(MLConfigSetting.KeyServiceBaseUrlFailover);
             if (String.IsNullOrEmpty(failoverBaseUrl) || failoverBaseUrl == baseUrl)
             {
                 return;
             }
-            string failoverJwtToken = MLConfigSetting._MLConfigSetting.GetSetting("MLConfigSetting.Service.Token.Failover");
+            string failoverJwtToken = MLConfigSetting._MLConfigSetting.GetSetting(MLConfigSetting.KeyServiceTokenFailover);
             // if failover jwtToken is empty, jwtToken will be used.
             if (String.IsNullOrEmpty(failoverJwtToken))
             {
@@ -318,15 +318,15 @@ namespace Sitecore.ML.Extension.ConfigMgmt
             DateTime started = DateTime.UtcNow;
             try
             {
-                if (type == "LoadMLDefaultScore")
+                if (type == Constants.LoadMLDefaultScore)
                 {
                     await LoadMLDefaultScoreInOneService(url, tenantId, jwtToken, timeout);
                 }
-                else if (type == "LoadMLComponentMapping")
+                else if (type == Constants.LoadMLComponentMapping)
                 {
                     await LoadMLComponentMappingInOneService(url, tenantId, jwtToken, timeout);
                 }
-                else if (type == "LoadMLComponentTest")
+                else if (type == Constants.LoadMLComponentTest)
                 {
                     await LoadMLComponentTestsInOneService(url, tenantId, jwtToken, timeout);
                 }

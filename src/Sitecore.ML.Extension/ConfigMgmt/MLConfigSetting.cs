@@ -270,41 +270,41 @@ namespace Sitecore.ML.Extension.ConfigMgmt
 		{
 			Sitecore.Diagnostics.Log.Info("MLConfigSetting: CopySettingFromExtensionConfig", "MLConfigSetting");
 
-			string val = Sitecore.Configuration.Settings.GetSetting("TenantId");
+			string val = Sitecore.Configuration.Settings.GetSetting(Constants.TenantIdKey);
 			if (string.IsNullOrEmpty(val))
 			{
-				val = Sitecore.Configuration.Settings.GetSetting("SitecoreAITenantID");
+				val = Sitecore.Configuration.Settings.GetSetting(Constants.SitecoreAITenantID);
 			}
 
 			if (string.IsNullOrEmpty(val))
 			{
-				val = System.Environment.GetEnvironmentVariable("SitecoreAITenantID");
+				val = System.Environment.GetEnvironmentVariable(Constants.SitecoreAITenantID);
 			}
 
 			_MLConfigSetting.AddOrUpdateSetting(MLConfigSetting.KeyTenantId, val);
 
-			string baseUrl = Sitecore.Configuration.Settings.GetSetting("ML.Config.BaseUrl");
+			string baseUrl = Sitecore.Configuration.Settings.GetSetting(Constants.MLConfigBaseUrlKey);
 			if (string.IsNullOrEmpty(baseUrl))
 			{
-				baseUrl = Sitecore.Configuration.Settings.GetSetting("SitecoreAIConfigServiceURL");
+				baseUrl = Sitecore.Configuration.Settings.GetSetting(Constants.SitecoreAIConfigServiceURL);
 			}
 
 			if (string.IsNullOrEmpty(baseUrl))
 			{
-				baseUrl = System.Environment.GetEnvironmentVariable("SitecoreAIConfigServiceURL");
+				baseUrl = System.Environment.GetEnvironmentVariable(Constants.SitecoreAIConfigServiceURL);
 			}
 
 			_MLConfigSetting.AddOrUpdateSetting(MLConfigSetting.KeyConfigBaseUrl, baseUrl);
 
-			string token = Sitecore.Configuration.Settings.GetSetting("ML.Config.Token");
+			string token = Sitecore.Configuration.Settings.GetSetting(Constants.MLConfigTokenKey);
 			if (string.IsNullOrEmpty(token))
 			{
-				token = Sitecore.Configuration.Settings.GetSetting("SitecoreAIConfigServiceJWT");
+				token = Sitecore.Configuration.Settings.GetSetting(Constants.SitecoreAIConfigServiceJWT);
 			}
 
 			if (string.IsNullOrEmpty(token))
 			{
-				token = System.Environment.GetEnvironmentVariable("SitecoreAIConfigServiceJWT");
+				token = System.Environment.GetEnvironmentVariable(Constants.SitecoreAIConfigServiceJWT);
 			}
 
 			_MLConfigSetting.AddOrUpdateSetting(MLConfigSetting.KeyConfigToken, token);

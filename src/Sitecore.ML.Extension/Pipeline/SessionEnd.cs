@@ -201,7 +201,7 @@ namespace Sitecore.ML.Extension.Pipeline
                     {
                         remainingInteractionEV -= pageEvt.Value;
 
-                        if (pageEvt.Name == "SitecoreAIClicked" || pageEvt.PageEventDefinitionId == Constants.SitecoreAIClickedGoalId)
+                        if (pageEvt.Name == Constants.SitecoreAIClickedGoalName || pageEvt.PageEventDefinitionId == Constants.SitecoreAIClickedGoalId)
                         {
                             //Increment to Components under previous page that have same ML Component Id as current item
                             if (previousMLPage != null)

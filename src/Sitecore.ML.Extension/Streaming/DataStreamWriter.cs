@@ -31,17 +31,17 @@ namespace Sitecore.ML.Extension.Streaming
 		public static void UpdateConfigSetting()
 		{
 			Log.Info("DataStreamWriter: UpdateConfigSetting", "DataStreamWriter");
-			string tenantId = MLConfigSetting._MLConfigSetting.GetSetting("MLConfigSetting.TenantId");
+			string tenantId = MLConfigSetting._MLConfigSetting.GetSetting(MLConfigSetting.KeyTenantId);
 			if (string.IsNullOrEmpty(tenantId))
 			{
 				_streamWriters = new List<IDataStreamWriter>();
 				_tenantId = "";
 				return;
 			}
-			string awsStreamName = MLConfigSetting._MLConfigSetting.GetSetting("MLConfigSetting.AWS.Stream.Name");
-			string awsRegionEndpoint = MLConfigSetting._MLConfigSetting.GetSetting("MLConfigSetting.AWS.Region.Endpoint");
-			string azureEventHubName = MLConfigSetting._MLConfigSetting.GetSetting("MLConfigSetting.Azure.EventHub.Name");
-			string azureEventHubConnStr = MLConfigSetting._MLConfigSetting.GetSetting("MLConfigSetting.Azure.EventHub.ConnectionString");
+			string awsStreamName = MLConfigSetting._MLConfigSetting.GetSetting(MLConfigSetting.KeyAwsStreamName);
+			string awsRegionEndpoint = MLConfigSetting._MLConfigSetting.GetSetting(MLConfigSetting.KeyAwsRegionEndPoint);
+			string azureEventHubName = MLConfigSetting._MLConfigSetting.GetSetting(MLConfigSetting.KeyAzureEventHubName);
+			string azureEventHubConnStr = MLConfigSetting._MLConfigSetting.GetSetting(MLConfigSetting.KeyAzureEventHubConnStr);
 			if (!(tenantId != _tenantId || awsStreamName != _awsStreamName || awsRegionEndpoint != _awsRegionEndpoint || azureEventHubName != _azureEventHubName || azureEventHubConnStr != _azureEventHubConnStr))
 			{
 				return;

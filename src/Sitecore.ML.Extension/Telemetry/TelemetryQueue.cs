@@ -46,10 +46,10 @@ namespace Sitecore.ML.Extension.Telemetry
 		public static void UpdateConfigSetting()
 		{
 			Log.Info("TelemetryQueue: UpdateConfigSetting", "TelemetryQueue");
-			_tenantId = MLConfigSetting._MLConfigSetting.GetSetting("MLConfigSetting.TenantId");
-			string loggingBaseUrl = MLConfigSetting._MLConfigSetting.GetSetting("MLConfigSetting.Logging.BaseUrl");
+			_tenantId = MLConfigSetting._MLConfigSetting.GetSetting(MLConfigSetting.KeyTenantId);
+			string loggingBaseUrl = MLConfigSetting._MLConfigSetting.GetSetting(MLConfigSetting.KeyLoggingBaseUrl);
 			_loggingUrl = string.IsNullOrEmpty(loggingBaseUrl) ? "" : loggingBaseUrl + "/api/postlog";
-			string failoverLoggingBaseUrl = MLConfigSetting._MLConfigSetting.GetSetting("MLConfigSetting.Logging.BaseUrl.Failover");
+			string failoverLoggingBaseUrl = MLConfigSetting._MLConfigSetting.GetSetting(MLConfigSetting.KeyLoggingBaseUrlFailover);
 			if (string.IsNullOrEmpty(failoverLoggingBaseUrl))
 			{
 				_failoverLoggingUrl = "";
@@ -58,16 +58,16 @@ namespace Sitecore.ML.Extension.Telemetry
 			{
 				_failoverLoggingUrl = failoverLoggingBaseUrl + "/api/postlog";
 			}
-			_jwtToken = MLConfigSetting._MLConfigSetting.GetSetting("MLConfigSetting.Logging.Token");
-			_failoverJwtToken = MLConfigSetting._MLConfigSetting.GetSetting("MLConfigSetting.Logging.Token.Failover");
+			_jwtToken = MLConfigSetting._MLConfigSetting.GetSetting(MLConfigSetting.KeyLoggingToken);
+			_failoverJwtToken = MLConfigSetting._MLConfigSetting.GetSetting(MLConfigSetting.KeyLoggingTokenFailover);
 			if (string.IsNullOrEmpty(_failoverJwtToken) && !string.IsNullOrEmpty(_failoverLoggingUrl))
 			{
 				_failoverJwtToken = _jwtToken;
 			}
-			int requestTimeout = MLConfigSetting._MLConfigSetting.GetIntSetting("MLConfigSetting.Logging.API.TimeoutSec");
+			int requestTimeout = MLConfigSetting._MLConfigSetting.GetIntSetting(MLConfigSetting.KeyLoggingServiceAPITimeoutSec);
 			if (requestTimeout <= 0)
 			{
-				requestTimeout = MLConfigSetting._MLConfigSetting.GetIntSetting("MLConfigSetting.Service.API.TimeoutSec");
+				requestTimeout = MLConfigSetting._MLConfigSetting.GetIntSetting(MLConfigSetting.KeyServiceAPITimeoutSec);
 			}
 			if (requestTimeout < 1 || requestTimeout > 60)
 			{
@@ -87,7 +87,7 @@ namespace Sitecore.ML.Extension.Telemetry
 					Timeout = TimeSpan.FromSeconds(_requestTimeout)
 				};
 			}
-			int backLogSize = MLConfigSetting._MLConfigSetting.GetIntSetting("MLConfigSetting.Logging.Queue.BacklogSize");
+			int backLogSize = MLConfigSetting._MLConfigSetting.GetIntSetting(MLConfigSetting.KeyTelemetryQueueBacklogSize);
 			if (backLogSize < 1 || backLogSize > 200)
 			{
 				_backLogSize = 10;
@@ -96,7 +96,7 @@ namespace Sitecore.ML.Extension.Telemetry
 			{
 				_backLogSize = backLogSize;
 			}
-			int flushIntervalInSec = MLConfigSetting._MLConfigSetting.GetIntSetting("MLConfigSetting.Logging.Queue.FlushIntervalSec");
+			int flushIntervalInSec = MLConfigSetting._MLConfigSetting.GetIntSetting(MLConfigSetting.KeyTelemetryQueueFlushIntervalSec);
 			if (flushIntervalInSec < 1 || flushIntervalInSec > 300)
 			{
 				_flushIntervalInSec = 60;

@@ -69,11 +69,11 @@ namespace Sitecore.ML.Extension.Rule.Actions
         {
             Log.Info("MLHelper: UpdateConfigSetting", "MLHelper");
 
-            _tenantId = MLConfigSetting._MLConfigSetting.GetSetting("MLConfigSetting.TenantId");
-            _aiLiteVersion = MLConfigSetting._MLConfigSetting.GetBoolSetting("MLConfigSetting.AILite");
-            _serviceUrl = MLConfigSetting._MLConfigSetting.GetSetting("MLConfigSetting.Service.BaseUrl") + "/api/getScore";
-            _dashboardUrl = MLConfigSetting._MLConfigSetting.GetSetting("MLConfigSetting.Service.BaseUrl") + "/api/getDashboardData";
-            string failoverBaseUrl = MLConfigSetting._MLConfigSetting.GetSetting("MLConfigSetting.Service.BaseUrl.Failover");
+            _tenantId = MLConfigSetting._MLConfigSetting.GetSetting(MLConfigSetting.KeyTenantId);
+            _aiLiteVersion = MLConfigSetting._MLConfigSetting.GetBoolSetting(MLConfigSetting.KeyAILiteVersion);
+            _serviceUrl = MLConfigSetting._MLConfigSetting.GetSetting(MLConfigSetting.KeyServiceBaseUrl) + "/api/getScore";
+            _dashboardUrl = MLConfigSetting._MLConfigSetting.GetSetting(MLConfigSetting.KeyServiceBaseUrl) + "/api/getDashboardData";
+            string failoverBaseUrl = MLConfigSetting._MLConfigSetting.GetSetting(MLConfigSetting.KeyServiceBaseUrlFailover);
             if (string.IsNullOrEmpty(failoverBaseUrl))
             {
                 _failoverServiceUrl = "";
@@ -84,13 +84,13 @@ namespace Sitecore.ML.Extension.Rule.Actions
                 _failoverServiceUrl = failoverBaseUrl + "/api/getScore";
                 _failoverDashboardUrl = failoverBaseUrl + "/api/getDashboardData";
             }
-            _jwtToken = MLConfigSetting._MLConfigSetting.GetSetting("MLConfigSetting.Service.Token");
-            _failoverJwtToken = MLConfigSetting._MLConfigSetting.GetSetting("MLConfigSetting.Service.Token.Failover");
+            _jwtToken = MLConfigSetting._MLConfigSetting.GetSetting(MLConfigSetting.KeyServiceToken);
+            _failoverJwtToken = MLConfigSetting._MLConfigSetting.GetSetting(MLConfigSetting.KeyServiceTokenFailover);
             if (string.IsNullOrEmpty(_failoverJwtToken) && !string.IsNullOrEmpty(_failoverServiceUrl))
             {
                 _failoverJwtToken = _jwtToken;
             }
-            int requestTimeout = MLConfigSetting._MLConfigSetting.GetIntSetting("MLConfigSetting.Service.API.TimeoutSec");
+            int requestTimeout = MLConfigSetting._MLConfigSetting.GetIntSetting(MLConfigSetting.KeyServiceAPITimeoutSec);
             if (requestTimeout < 1 || requestTimeout > 60)
             {
                 requestTimeout = 2;
@@ -102,34 +102,34 @@ namespace Sitecore.ML.Extension.Rule.Actions
                 _scoreClient = new HttpClient { Timeout = TimeSpan.FromSeconds(_requestTimeout) };
             }
 
-            int apiRetryMaxCount = MLConfigSetting._MLConfigSetting.GetIntSetting("MLConfigSetting.Service.API.RetryMaxCount");
+            int apiRetryMaxCount = MLConfigSetting._MLConfigSetting.GetIntSetting(MLConfigSetting.KeyServiceAPIRetryMaxCount);
             if (apiRetryMaxCount < 2 || apiRetryMaxCount > 100)
             {
                 apiRetryMaxCount = 20;
             }
             _retryMaxCount = apiRetryMaxCount;
-            _retryWaitIntervalInSeconds = MLConfigSetting._MLConfigSetting.GetIntSetting("MLConfigSetting.Service.API.RetryWaitIntervalSec");
+            _retryWaitIntervalInSeconds = MLConfigSetting._MLConfigSetting.GetIntSetting(MLConfigSetting.KeyServiceAPIRetryWaitIntervalSec);
             if (_retryWaitIntervalInSeconds < 2 || _retryWaitIntervalInSeconds > 1000)
             {
                 _retryWaitIntervalInSeconds = 60;
             }
-            _failedReloadIntervalInMinutes = MLConfigSetting._MLConfigSetting.GetIntSetting("MLConfigSetting.Service.API.FailedReloadIntervalMin");
+            _failedReloadIntervalInMinutes = MLConfigSetting._MLConfigSetting.GetIntSetting(MLConfigSetting.KeyServiceAPIFailedReloadIntervalMin);
             if (_failedReloadIntervalInMinutes < 2 || _failedReloadIntervalInMinutes > 1440)
             {
                 _failedReloadIntervalInMinutes = 30;
             }
-            _successReloadIntervalInMinutes = MLConfigSetting._MLConfigSetting.GetIntSetting("MLConfigSetting.Service.API.SuccessReloadIntervalMin");
+            _successReloadIntervalInMinutes = MLConfigSetting._MLConfigSetting.GetIntSetting(MLConfigSetting.KeyServiceAPISuccessReloadIntervalMin);
             if (_successReloadIntervalInMinutes < 2 || _successReloadIntervalInMinutes > 1440)
             {
                 _successReloadIntervalInMinutes = 30;
             }
-            int numberInteractions = MLConfigSetting._MLConfigSetting.GetIntSetting("MLConfigSetting.KeyNumberInteractionToAlert");
+            int numberInteractions = MLConfigSetting._MLConfigSetting.GetIntSetting(MLConfigSetting.KeyNumberInteractionToAlert);
             if (numberInteractions < 2 || numberInteractions > 10000)
             {
                 numberInteractions = 200;
             }
             _numberInteractionToAlert = numberInteractions;
-            string topPageIds = MLConfigSetting._MLConfigSetting.GetSetting("MLConfigSetting.TopWebPages");
+            string topPageIds = MLConfigSetting._MLConfigSetting.GetSetting(MLConfigSetting.KeyTopPageIdList);
             HashSet<string> topPageIdSet = new HashSet<string>();
             if (!string.IsNullOrEmpty(topPageIds))
             {
@@ -208,13 +208,13 @@ namespace Sitecore.ML.Extension.Rule.Actions
             using (XConnectClient client = SitecoreXConnectClientConfiguration.GetClient("xconnect/clientconfig"))
             {
                 var identifier = new IdentifiedContactReference("xDB.Tracker", Tracker.Current.Session.Contact.ContactId.ToString("N"));
-                Contact contact = client.Get<Contact>(identifier, new ContactExpandOptions(new[] { "MLInformation" }));
+                Contact contact = client.Get<Contact>(identifier, new ContactExpandOptions(new[] { MLInformation.DefaultFacetKey }));
                 MLInformation mlInformation = null;
                 InteractionsCache interactionsCache = null;
                 if (contact != null && contact.Facets != null
-                        && contact.Facets.ContainsKey("MLInformation"))
+                        && contact.Facets.ContainsKey(MLInformation.DefaultFacetKey))
                 {
-                    mlInformation = (MLInformation)contact.Facets["MLInformation"];
+                    mlInformation = (MLInformation)contact.Facets[MLInformation.DefaultFacetKey];
                 }
 
                 if(contact != null)
@@ -627,7 +627,7 @@ namespace Sitecore.ML.Extension.Rule.Actions
 
                         if (string.IsNullOrEmpty(rule))
                         {
-                            rule = "11111111-1111-1111-1111-111111111111";
+                            rule = Constants.ComponentLevelDefaultRuleId;
                         }
                         var items = pageData.Items;
                         if (string.IsNullOrEmpty(datasource) && items.Any())
@@ -665,7 +665,7 @@ namespace Sitecore.ML.Extension.Rule.Actions
                             }
                             if (string.IsNullOrEmpty(rule))
                             {
-                                rule = "11111111-1111-1111-1111-111111111111";
+                                rule = Constants.ComponentLevelDefaultRuleId;
                             }
                             ConfigMgmt.Component c = new ConfigMgmt.Component(page, component, rule);
 
@@ -1010,7 +1010,7 @@ namespace Sitecore.ML.Extension.Rule.Actions
                 ChannelId = TrimBraceNToLower(Tracker.Current.Interaction.ChannelId.ToString()),
                 CampaignId = TrimBraceNToLower(Tracker.Current.Interaction.CampaignId.ToString())
             };
-            bool forTestDataSetting = MLConfigSetting._MLConfigSetting.GetBoolSetting("MLConfigSetting.ForTestData");
+            bool forTestDataSetting = MLConfigSetting._MLConfigSetting.GetBoolSetting(MLConfigSetting.KeyForTestData);
             if (forTestDataSetting)
             {
                 requestBody.ForTestData = true;
@@ -1119,7 +1119,7 @@ namespace Sitecore.ML.Extension.Rule.Actions
                             {
                                 return rule.UniqueId.Guid.ToString();
                             }
-                            return "11111111-1111-1111-1111-111111111111";
+                            return Constants.ComponentLevelDefaultRuleId;
                         }
                 }
             }
@@ -1145,7 +1145,7 @@ namespace Sitecore.ML.Extension.Rule.Actions
                 else if (condition is MachineLearningCondition<ConditionalRenderingsRuleContext>)
                 {
                     if (condition.UniqueId.Equals(uniqueId, StringComparison.InvariantCultureIgnoreCase))
-                        return "11111111-1111-1111-1111-111111111111";
+                        return Constants.ComponentLevelDefaultRuleId;
                 }
             }
             return "";
@@ -1174,7 +1174,7 @@ namespace Sitecore.ML.Extension.Rule.Actions
         {
             try
             {
-                string serviceUrl = MLConfigSetting._MLConfigSetting.GetSetting("MLConfigSetting.Service.BaseUrl") + "/api/updateComponentVariation";
+                string serviceUrl = MLConfigSetting._MLConfigSetting.GetSetting(MLConfigSetting.KeyServiceBaseUrl) + "/api/updateComponentVariation";
                 List<KeyValuePair<string, string>> reqHeader = MakeRequestHeader(_jwtToken);
                 await new ScoreReader().PostStreamAsync<SimpleResponse>(_scoreClient, serviceUrl, changes, reqHeader);
             }
@@ -1186,12 +1186,12 @@ namespace Sitecore.ML.Extension.Rule.Actions
         }
         public static MLSession GetCurrentMLSession()
         {
-            if (Tracker.Current.Session.CustomData.ContainsKey("MLSession"))
+            if (Tracker.Current.Session.CustomData.ContainsKey(Constants.MLSession))
             {
-                return (MLSession)Tracker.Current.Session.CustomData["MLSession"];
+                return (MLSession)Tracker.Current.Session.CustomData[Constants.MLSession];
             }
             MLSession session = new MLSession();
-            Tracker.Current.Session.CustomData["MLSession"] = session;
+            Tracker.Current.Session.CustomData[Constants.MLSession] = session;
             return session;
         }
 

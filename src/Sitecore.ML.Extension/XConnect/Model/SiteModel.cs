@@ -15,7 +15,7 @@ namespace Sitecore.ML.Extension.XConnect.Model
 			XdbModelBuilder xdbModelBuilder = new XdbModelBuilder("Sitecore.ML.Extension.XConnect.Model", new XdbModelVersion(10, 1));
 			xdbModelBuilder.ReferenceModel(CollectionModel.Model);
 			xdbModelBuilder.DefineEventType<MLComponentViewedEvent>(false);
-			xdbModelBuilder.DefineFacet<Contact, MLInformation>("MLInformation");
+			xdbModelBuilder.DefineFacet<Contact, MLInformation>(MLInformation.DefaultFacetKey);
 			return xdbModelBuilder.BuildModel();
 		}
 	}
