@@ -86,7 +86,7 @@ namespace Sitecore.ML.Extension.RestApi
                     catch (TaskCanceledException) { exception = new RestServiceTimeoutException(url, (int)client.Timeout.TotalSeconds); }
                     catch (Exception ex)
                     {
-                        if(ex.InnerException != null && ex.InnerException.Message.Contains("Unable to connect to the remote server"))
+                        if(ex.InnerException != null && ex.InnerException.Message.Contains(RestApiException.NoRemoteServer))
                         { exception = new ServiceNotFoundException(ex.InnerException.Message, ex.InnerException); }
                         else { exception = ex; }
                     }
@@ -128,7 +128,7 @@ namespace Sitecore.ML.Extension.RestApi
                 catch (TaskCanceledException) { exception = new RestServiceTimeoutException(url, timeoutInSeconds); }
                 catch (Exception ex)
                 {
-                    if (ex.InnerException != null && ex.InnerException.Message.Contains("Unable to connect to the remote server"))
+                    if (ex.InnerException != null && ex.InnerException.Message.Contains(RestApiException.NoRemoteServer))
                     { exception = new ServiceNotFoundException(ex.InnerException.Message, ex.InnerException); }
                     else { exception = ex; }
                 }
@@ -179,7 +179,7 @@ namespace Sitecore.ML.Extension.RestApi
                 catch (TaskCanceledException) { exception = new RestServiceTimeoutException(url, timeoutInSeconds); }
                 catch (Exception ex)
                 {
-                    if (ex.InnerException != null && ex.InnerException.Message.Contains("Unable to connect to the remote server"))
+                    if (ex.InnerException != null && ex.InnerException.Message.Contains(RestApiException.NoRemoteServer))
                     { exception = new ServiceNotFoundException(ex.InnerException.Message, ex.InnerException); }
                     else { exception = ex; }
                 }
@@ -218,7 +218,7 @@ namespace Sitecore.ML.Extension.RestApi
                     catch (TaskCanceledException) { exception = new RestServiceTimeoutException(url, (int)client.Timeout.TotalSeconds); }
                     catch (Exception ex)
                     {
-                        if (ex.InnerException != null && ex.InnerException.Message.Contains("Unable to connect to the remote server"))
+                        if (ex.InnerException != null && ex.InnerException.Message.Contains(RestApiException.NoRemoteServer))
                         { exception = new ServiceNotFoundException(ex.InnerException.Message, ex.InnerException); }
                         else { exception = ex; }
                     }

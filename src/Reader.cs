@@ -50,7 +50,7 @@ namespace Sitecore.ML.Extension.RestApi
                 catch (TaskCanceledException) { exception = new RestServiceTimeoutException(url, timeoutInSeconds); }
                 catch (Exception ex)
                 {
-                    if (ex.InnerException != null && ex.InnerException.Message.Contains("Unable to connect to the remote server"))
+                    if (ex.InnerException != null && ex.InnerException.Message.Contains(RestApiException.NoRemoteServer))
                     { exception = new ServiceNotFoundException(ex.InnerException.Message, ex.InnerException); }
                     else { exception = ex; }
                 }
@@ -87,7 +87,7 @@ namespace Sitecore.ML.Extension.RestApi
                 catch (TaskCanceledException) { exception = new RestServiceTimeoutException(url, timeoutInSeconds); }
                 catch (Exception ex)
                 {
-                    if (ex.InnerException != null && ex.InnerException.Message.Contains("Unable to connect to the remote server"))
+                    if (ex.InnerException != null && ex.InnerException.Message.Contains(RestApiException.NoRemoteServer))
                     { exception = new ServiceNotFoundException(ex.InnerException.Message, ex.InnerException); }
                     else { exception = ex; }
                 }
